@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace ZTerminal.App.Views
+{
+    public partial class FirmwareView : UserControl
+    {
+        /// <summary>
+        /// Only loads its markup; this view has no handlers of its own.
+        /// </summary>
+        public FirmwareView()
+        {
+            InitializeComponent();
+        }
+    }
+}
