@@ -25,14 +25,6 @@ public enum LogDirection
     Error
 }
 
-public enum AutoRefreshStep
-{
-    None,
-    Read,
-    StoppedHidden,
-    StoppedNoLink
-}
-
 public enum CounterSeverity
 {
     Info,

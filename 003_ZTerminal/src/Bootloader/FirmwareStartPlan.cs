@@ -367,9 +367,9 @@ public static class FirmwareStartPlan
     // "an OBLERO RTU", "a TALSARA IO", "a TALSARA V-I".
     private static string Article(string product)
     {
-        // "an" only for names starting with a capital L. An empty or null name gets "a", and so
+        // "an" only for names starting with a capital O. An empty or null name gets "a", and so
         // does every TALSARA name.
-        return string.IsNullOrEmpty(product) || product[0] != 'L' ? "a" : "an";
+        return string.IsNullOrEmpty(product) || product[0] != 'O' ? "a" : "an";
     }
 
     private static string TalsaraShortName(int hw)
@@ -549,7 +549,7 @@ public static class FirmwareUploadPlan
         bool legacyVersion = identity != null
             && identity.Running != null
             && identity.Running.Major >= 3;
-        var d = new ObleroUploadDecision { Path = ab ? ObleroUploadPath.GradedAb : ObleroUploadPath.LegacyEntered, InfoSentence = "", RefusalSentence = "", DeviceLine = DeviceLineOf(identity, deviceHardwareType, ab) };
+        var d = new ObleroUploadDecision { Path = ab ? ObleroUploadPath.AB : ObleroUploadPath.Legacy, InfoSentence = "", RefusalSentence = "", DeviceLine = DeviceLineOf(identity, deviceHardwareType, ab) };
         if (image == null) return d;
         // The A/B path expects the card's own board type, and the legacy path always expects 8, so
         // deviceHardwareType matters only for A/B.
@@ -591,7 +591,7 @@ public static class FirmwareUploadPlan
         int hardwareType = diagnostics != null ? diagnostics.HardwareType : 7;
         var d = new ObleroUploadDecision
         {
-            Path = ab ? ObleroUploadPath.GradedAb : ObleroUploadPath.LegacyEntered,
+            Path = ab ? ObleroUploadPath.AB : ObleroUploadPath.Legacy,
             InfoSentence = "",
             RefusalSentence = "",
             DeviceLine = diagnostics == null
@@ -657,7 +657,7 @@ public static class FirmwareUploadPlan
         {
             // A lost link before the device took the file keeps its firmware; after that, the
             // device may already run the new one.
-            if (r.Outcome != ObleroOtaOutcome.VerifyFailed)
+            if (r.Outcome != ObleroOtaOutcome.VerifyFailed && r.Outcome != ObleroOtaOutcome.CommitUnknown)
                 return "The connection was lost and the device keeps its firmware. Connect again and start again.";
             return "The connection was lost after the device took the file. Do not turn it off; connect again and read it on the OBLERO screen.";
         }
@@ -677,6 +677,8 @@ public static class FirmwareUploadPlan
                 if (expectedBuildId.HasValue && CheckBuild(expectedBuildId, r.IdentityAfter) == BuildIdVerdict.Different)
                     return BuildSentence(expectedBuildId.Value, r.IdentityAfter.BuildId);
                 return "The device restarted with another version than the file name says. Check the file and update again.";
+            case ObleroOtaOutcome.CommitUnknown:
+                return "Writing stopped after the device took the file. Do not turn it off; wait a minute, then read it on the OBLERO screen.";
             default:
                 return "Writing stopped and the device keeps its firmware. Start again.";
         }
@@ -704,7 +706,7 @@ public static class FirmwareUploadPlan
         if (r.LinkLost && r.Outcome != ObleroOtaOutcome.Committed)
         {
             // Same split as the OBLERO line's.
-            if (r.Outcome != ObleroOtaOutcome.VerifyFailed)
+            if (r.Outcome != ObleroOtaOutcome.VerifyFailed && r.Outcome != ObleroOtaOutcome.CommitUnknown)
                 return "The connection was lost and the device keeps its firmware. Connect again and start again.";
             return "The connection was lost after the device took the file. Do not turn it off; connect again and read it on the TALSARA IO screen.";
         }
@@ -727,6 +729,8 @@ public static class FirmwareUploadPlan
                 if (expectedBuildId.HasValue && r.DiagnosticsAfter.BuildId != expectedBuildId.Value)
                     return BuildSentence(expectedBuildId.Value, r.DiagnosticsAfter.BuildId);
                 return "The device restarted with another version than the file name says. Check the file and update again.";
+            case ObleroOtaOutcome.CommitUnknown:
+                return "Writing stopped after the device took the file. Do not turn it off; wait a minute, then read it on the TALSARA IO screen.";
             default:
                 return "Writing stopped and the device keeps its firmware. Start again.";
         }

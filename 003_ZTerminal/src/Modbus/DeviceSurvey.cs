@@ -234,7 +234,7 @@ namespace ZTerminal.Modbus
             {
                 row.Variant = finding.Variant;
             }
-            else if (finding.Probe != null && finding.Probe.HasSuggestion && finding.Probe.Suggested == TalsaraVariant.VI)
+            else if (finding.Probe != null && finding.Probe.HasSuggestion && finding.Probe.Suggested == TalsaraVariant.Vi3)
             {
                 row.Product = "TALSARA V-I";
             }

@@ -199,7 +199,7 @@ public static class OmsRecords
 			if (cache == null) return new OmsParseResult(null, NoteCompactNotLearned, false);
 			var outcome = cache.Decode(buf, buf.Length, bufSize, index, h.ManId, out int expandedSize);
 			if (outcome == OmsCompactOutcome.NotLearned) return new OmsParseResult(null, NoteCompactNotLearned, false);
-			if (outcome != OmsCompactOutcome.Ok) return new OmsParseResult(null, NoteCompactMismatch, false);
+			if (outcome != OmsCompactOutcome.Rebuilt) return new OmsParseResult(null, NoteCompactMismatch, false);
 			// Decode expands the records in place in buf, up to its full length, and reports the
 			// new end. ParseGeneric starts at index + 1, so passing index - 1 makes it begin at
 			// index.

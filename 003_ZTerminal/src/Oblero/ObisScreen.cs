@@ -555,7 +555,7 @@ namespace ZTerminal.Oblero
                 onTableChanging();
             // past this point cancellation is left to the listen; an unverified write throws and
             // no run is returned.
-            ObleroObisLoadResult load = device.WriteDiscoveryTable();
+            ObleroObisLoadResult load = device.WriteDiscoveryTable(null);
             run.DiscoveryTableWritten = true;
             if (!load.Verified)
                 throw new InvalidOperationException("The card did not take the search table.");

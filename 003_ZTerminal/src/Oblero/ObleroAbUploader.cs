@@ -217,7 +217,7 @@ namespace ZTerminal.Oblero
                     // never compare the bootloader reply with the echoed request
                     device.Master.Link.DiscardInput();
                     PacketReply reply = channel.SendPacket(packets[i], attempt == 1 ? options.FirstAckWaitMs : options.RetryAckWaitMs);
-                    if (reply == PacketReply.Ack)
+                    if (reply == PacketReply.Acknowledged)
                     {
                         acked = true;
                         break;

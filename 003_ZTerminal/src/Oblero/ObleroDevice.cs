@@ -866,11 +866,11 @@ namespace ZTerminal.Oblero
             bool hasText = ObleroCaps.HasAddressText(caps);
             // Text for a card without the text block throws here, before the write group opens, so
             // no key is sent.
-            if (plan.Kind != ObleroAddressInput.Number && !hasText)
+            if (plan.Kind != IecAddressKind.Numeric && !hasText)
                 throw new ArgumentException(NumericOnly);
             using (WriteGroup g = BeginWrites())
             {
-                if (plan.Kind == ObleroAddressInput.Number)
+                if (plan.Kind == IecAddressKind.Numeric)
                     g.WriteInt32(ObleroRegisters.NumericAddressRegister(meter), (int)plan.Numeric);
                 else
                 {
@@ -916,9 +916,9 @@ namespace ZTerminal.Oblero
                     try
                     {
                         ObleroIecAddress plan = ObleroIecAddress.Plan(row.Value);
-                        if (plan.Kind != ObleroAddressInput.Number && !hasText)
+                        if (plan.Kind != IecAddressKind.Numeric && !hasText)
                             throw new ArgumentException(NumericOnly);
-                        if (plan.Kind == ObleroAddressInput.Number)
+                        if (plan.Kind == IecAddressKind.Numeric)
                             g.WriteInt32(ObleroRegisters.NumericAddressRegister(row.Key),
                                          (int)plan.Numeric);
                         else

@@ -3,14 +3,20 @@ namespace ZTerminal.Oblero;
 public enum ObleroOtaOutcome
 {
     /// <summary>
-    /// Committed is the zero value, so a default outcome reads as committed.
+    /// Unknown is the zero value: no outcome is set yet, so a run that stops before one is set
+    /// never reads as committed.
     /// </summary>
+    Unknown,
     Committed,
     ImageRejected,
     NoStaging,
     StartRefused,
     PacketFailed,
     Interrupted,
+    /// <summary>
+    /// Stopped after COMMIT was sent: the device may be committing.
+    /// </summary>
+    CommitUnknown,
     CompleteMissing,
     CommitRefused,
     VerifyFailed,

@@ -631,7 +631,7 @@ public sealed class ObleroObisDiscoveryResult
 }
 
 /// <summary>
-/// The watch-the-wire loop: discovery mode (<see cref="ObleroOperatingMode.Discovery"/>), lines
+/// The watch-the-wire loop: discovery mode (<see cref="ObleroRegisters.TraceLevelDiscovery"/>), lines
 /// as they arrive, a new code -> <c>onNewCode</c>; the mode is armed again after each
 /// telegram.
 /// </summary>
@@ -662,7 +662,7 @@ public sealed class ObleroObisDiscovery
             throw new InvalidOperationException("Connection is not open.");
         }
 
-        device.StartTrace(ObleroOperatingMode.Discovery);
+        device.StartTrace(ObleroRegisters.TraceLevelDiscovery);
         try
         {
             ObleroTraceListenResult listen = ObleroTraceListener.Listen(
@@ -682,7 +682,7 @@ public sealed class ObleroObisDiscovery
                 {
                     // Runs on the listening thread between reads, and not once a stop has been
                     // asked for.
-                    device.RearmTrace(ObleroOperatingMode.Discovery);
+                    device.RearmTrace(ObleroRegisters.TraceLevelDiscovery);
                     result.Rearms++;
                 },
                 stop);

@@ -9,16 +9,6 @@ public enum ObleroTraceKind
     Other
 }
 
-public enum ReportSeverity
-{
-    /// <summary>
-    /// Values ascend from Green (0) to Red (2).
-    /// </summary>
-    Green,
-    Yellow,
-    Red
-}
-
 public enum ObleroTraceStopReason
 {
     Cancelled,

@@ -84,9 +84,9 @@ namespace ZTerminal.Talsara
             {
                 // An outcome Execute already set is kept, and only the exception text is appended
                 // to its message.
-                if (result.Outcome == ObleroOtaOutcome.None)
-                    result.Outcome = commitSent ? ObleroOtaOutcome.LinkLostAfterCommit
-                                                : ObleroOtaOutcome.LinkLostBeforeCommit;
+                if (result.Outcome == ObleroOtaOutcome.Unknown)
+                    result.Outcome = commitSent ? ObleroOtaOutcome.CommitUnknown
+                                                : ObleroOtaOutcome.Interrupted;
                 result.LinkLost = LinkLoss.Is(e, device.Master.Link);
                 result.Message = result.Message + " · " + e.GetType().Name + ": " + e.Message;
                 log.Error("TALSARA A/B upload stopped: " + e.Message);

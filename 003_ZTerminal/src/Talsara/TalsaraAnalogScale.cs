@@ -18,8 +18,8 @@ namespace ZTerminal.Talsara
             switch (type)
             {
                 // Full scale maps exactly: raw 65535 gives 20 mA and raw 32768 about 10.0002 mA.
-                case TalsaraAnalogInputType.MilliAmps: return 20.0 * raw / FullScale;
-                // Any type other than MilliAmps is treated as a 0..10 V input.
+                case TalsaraAnalogInputType.Current0To20mA: return 20.0 * raw / FullScale;
+                // Any type other than Current0To20mA is treated as a 0..10 V input.
                 default: return 10.0 * raw / FullScale;
             }
         }
@@ -28,7 +28,7 @@ namespace ZTerminal.Talsara
         {
             switch (type)
             {
-                case TalsaraAnalogInputType.MilliAmps: return "mA";
+                case TalsaraAnalogInputType.Current0To20mA: return "mA";
                 default: return "V";
             }
         }
@@ -50,7 +50,7 @@ namespace ZTerminal.Talsara
         {
             switch (type)
             {
-                case TalsaraAnalogInputType.MilliAmps: return "0 - 20 mA";
+                case TalsaraAnalogInputType.Current0To20mA: return "0 - 20 mA";
                 default: return "0 - 10 V";
             }
         }
