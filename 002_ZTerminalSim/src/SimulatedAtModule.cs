@@ -15,14 +15,14 @@ namespace ZTerminal.Sim
 
         public SimulatedAtModule()
         {
-            values[LorvotroBtField.Role] = "central";
-            values[LorvotroBtField.DeviceClass] = "0x001F00";
-            values[LorvotroBtField.MacAddress] = "00:16:A4:0A:BC:DE";
+            values[LorvotroBtField.ProfileRole] = "central";
+            values[LorvotroBtField.ClassOfDevice] = "0x001F00";
+            values[LorvotroBtField.DeviceAddress] = "00:16:A4:0A:BC:DE";
             values[LorvotroBtField.DeviceName] = "LORVOTRO-BT43H";
-            values[LorvotroBtField.Encryption] = "4";
-            values[LorvotroBtField.Notifications] = "1";
-            values[LorvotroBtField.Terminator] = "true";
-            values[LorvotroBtField.SurveyTimeout] = "3";
+            values[LorvotroBtField.DefaultAuth] = "4";
+            values[LorvotroBtField.BleModemMode] = "1";
+            values[LorvotroBtField.BatteryEnable] = "true";
+            values[LorvotroBtField.CharacteristicMax] = "3";
 
             neighbours.Add("00:16:A4:11:22:33 LORVOTRO-METER-1 -62");
             neighbours.Add("00:16:A4:44:55:66 LORVOTRO-METER-2 -71");

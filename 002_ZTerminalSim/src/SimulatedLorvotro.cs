@@ -44,7 +44,7 @@ namespace ZTerminal.Sim
             BuildDate = "03.02.2025";
             FirmwareName = "LORVOTRO WMBUS";
             clock = LorvotroWmBus.ToUnixSeconds(new DateTime(2026, 9, 8, 12, 0, 0, DateTimeKind.Utc));
-            radio.LinkMode = LorvotroLinkMode.AutoMode;
+            radio.LinkMode = LorvotroLinkMode.CtMode;
             radio.AddressFilter = true;
             radio.ReceiveNotification = true;
             radio.ReceiveNotificationLed = true;

@@ -31,8 +31,19 @@ public sealed class SimulatedObleroStream : System.IO.Stream
         handler = device.Handle;
         ReadTimeout = 1000;
     }
+    public SimulatedObleroStream(SimulatedTalsara device)
+    {
+        if (device == null)
+            throw new System.ArgumentNullException("device");
+        DeviceTalsara = device;
+        handler = frame => device.InRawPacketMode
+            ? device.HandlePacket(frame)
+            : device.Handle(frame);
+        ReadTimeout = 1000;
+    }
     public SimulatedOblero Device { get; private set; }
     public SimulatedObleroV2 DeviceV2 { get; private set; }
+    public SimulatedTalsara DeviceTalsara { get; private set; }
     /// <summary>The last frame written to it, for a test that
     /// wants to say what was asked.</summary>
     public byte[] LastWritten { get; private set; }

@@ -58,15 +58,15 @@ public sealed class SimulatedTalsara
     public const ushort AbMetaMagic = 0x4855, AbBlCapsAb = 0x011F, AbBlCapsLegacy = 0;
 
     /// <summary>
-    /// Any variant not listed, VIC included, reports 19.
+    /// Any variant not listed, Vi3 included, reports 19.
     /// </summary>
     public static int AbHardwareTypeOf(TalsaraVariant variant) =>
         variant switch
         {
-            TalsaraVariant.RSC => 15,
-            TalsaraVariant.RSIc => 16,
-            TalsaraVariant.ORIC => 17,
-            TalsaraVariant.RSCm => 18,
+            TalsaraVariant.DigitalOut => 15,
+            TalsaraVariant.DigitalIn => 16,
+            TalsaraVariant.AnalogIn => 17,
+            TalsaraVariant.AnalogOut => 18,
             _ => 19,
         };
 
@@ -265,34 +265,34 @@ public sealed class SimulatedTalsara
     public ushort SafeValue(int index) => safeValues[index];
     public void SetCounter(int index, ushort value) => repower[index] = value;
     /// <summary>
-    /// Safe-mode channels exist only on RSC (0x48–0x4F, 8 channels) and RSCm (0x48–0x4C, 5
+    /// Safe-mode channels exist only on DigitalOut (0x48–0x4F, 8 channels) and AnalogOut (0x48–0x4C, 5
     /// channels).
     /// </summary>
     private bool SafeApplies(int reg)
     {
         int channel = reg - 0x48;
-        return Variant == TalsaraVariant.RSC ? channel >= 0 && channel < 8
-            : Variant == TalsaraVariant.RSCm && channel >= 0 && channel < 5;
+        return Variant == TalsaraVariant.DigitalOut ? channel >= 0 && channel < 8
+            : Variant == TalsaraVariant.AnalogOut && channel >= 0 && channel < 5;
     }
     /// <summary>
-    /// 0xFFFF is accepted on both variants. Otherwise RSC takes 0 or 1 and RSCm takes values up to
+    /// 0xFFFF is accepted on both variants. Otherwise DigitalOut takes 0 or 1 and AnalogOut takes values up to
     /// 1000.
     /// </summary>
     private bool SafeValueOk(int v) =>
-        v == 0xFFFF || (Variant == TalsaraVariant.RSC ? v <= 1 : v <= 1000);
+        v == 0xFFFF || (Variant == TalsaraVariant.DigitalOut ? v <= 1 : v <= 1000);
 
-    /// <summary>Block writes (FC16) to retained input counters — V3 RSIc only,
+    /// <summary>Block writes (FC16) to retained input counters — V3 DigitalIn only,
     /// all-zero (Backdoor 2.3.21, p. 89).</summary>
     private byte[] WriteRegisters(byte[] frame, int hi, int reg, int count)
     {
         // USE v2.3.21: AI mode blocks (Backdoor 2.3.21, p. 93).
         if (V3 && hi == 0 && count >= 1 && reg >= 0x50 && reg <= 0x5F)
             return WriteAiModes(frame, reg, count);
-        // The counter block 0x40–0x47 (71) exists on V3 RSIc only. Any other request gets null,
+        // The counter block 0x40–0x47 (71) exists on V3 DigitalIn only. Any other request gets null,
         // which becomes a silent drop.
         if (
             !V3
-            || Variant != TalsaraVariant.RSIc
+            || Variant != TalsaraVariant.DigitalIn
             || hi != 0
             || count < 1
             || reg < 0x40
@@ -347,7 +347,7 @@ public sealed class SimulatedTalsara
         // exceptions, in that order.
         if (frame.Length < 7 + 2 * count + 2 || frame[6] != 2 * count)
             return null;
-        if (Variant != TalsaraVariant.ORIC
+        if (Variant != TalsaraVariant.AnalogIn
             || reg + count - 1 > 0x57)
             return Exc(fc, 0x02);
         if (lockEnabled && !keyWindowOpen)
@@ -375,9 +375,9 @@ public sealed class SimulatedTalsara
         return reg switch
         {
             0x84 or 0x85 or 0x86 or 0x89 or 0x8A or 0x8B or 0x8E => true,
-            0x8D => Variant is TalsaraVariant.RSC or TalsaraVariant.RSCm,
-            0x8F => Variant == TalsaraVariant.RSIc,
-            0x90 or 0x91 => Variant == TalsaraVariant.ORIC,
+            0x8D => Variant is TalsaraVariant.DigitalOut or TalsaraVariant.AnalogOut,
+            0x8F => Variant == TalsaraVariant.DigitalIn,
+            0x90 or 0x91 => Variant == TalsaraVariant.AnalogIn,
             _ => false,
         };
     }
@@ -447,17 +447,17 @@ public sealed class SimulatedTalsara
         // the lock off needs an open key window.
         if (reg >= 0x80 && reg <= 0x91)
             return true;
-        if (Variant == TalsaraVariant.RSIc)
+        if (Variant == TalsaraVariant.DigitalIn)
             return false;
         // The digital counter block starts at 0x40 and the safe-value block at 0x48; both span the
         // variant's channel count.
         int digital = TalsaraRegisters.ChannelCount(Variant);
         if (reg >= 0x40 && reg <= 0x40 + digital - 1)
             return true;
-        if ((Variant == TalsaraVariant.RSC || Variant == TalsaraVariant.RSCm) && reg >= 0x48 && reg <= 0x48 + digital - 1)
+        if ((Variant == TalsaraVariant.DigitalOut || Variant == TalsaraVariant.AnalogOut) && reg >= 0x48 && reg <= 0x48 + digital - 1)
             return true;
         // AI modes (USE v2.3.21): protected block, keyed like safe modes.
-        return Variant == TalsaraVariant.ORIC && reg >= 0x50 && reg <= 0x50 + 8 - 1;
+        return Variant == TalsaraVariant.AnalogIn && reg >= 0x50 && reg <= 0x50 + 8 - 1;
     }
 
     /// <summary>
@@ -491,11 +491,11 @@ public sealed class SimulatedTalsara
     {
         if (channel < 1 || channel > inputs.Length)
             throw new ArgumentOutOfRangeException(nameof(channel));
-        // Only an off-to-on change counts, and only on RSIc. Setting the same state twice counts
+        // Only an off-to-on change counts, and only on DigitalIn. Setting the same state twice counts
         // nothing.
         bool wasOff = !inputs[channel - 1];
         inputs[channel - 1] = on;
-        if (wasOff && on && Variant == TalsaraVariant.RSIc)
+        if (wasOff && on && Variant == TalsaraVariant.DigitalIn)
             repower[channel - 1]++;
     }
 
@@ -503,7 +503,7 @@ public sealed class SimulatedTalsara
 
     public void SetPhaseVoltage(int phase, float volts)
     {
-        if (Variant != TalsaraVariant.VIC)
+        if (Variant != TalsaraVariant.Vi3)
             throw new InvalidOperationException("phase voltage exists only on V-I");
         if (phase < 0 || phase > 2)
             throw new ArgumentOutOfRangeException(nameof(phase));
@@ -513,7 +513,7 @@ public sealed class SimulatedTalsara
 
     public void RemovePhase(int phase)
     {
-        if (Variant != TalsaraVariant.VIC)
+        if (Variant != TalsaraVariant.Vi3)
             throw new InvalidOperationException("phases exist only on V-I");
         if (phase < 0 || phase > 2)
             throw new ArgumentOutOfRangeException(nameof(phase));
@@ -542,7 +542,7 @@ public sealed class SimulatedTalsara
 
     private void AutoPulse()
     {
-        if (AutoPulseMs <= 0 || Variant != TalsaraVariant.RSIc) return;
+        if (AutoPulseMs <= 0 || Variant != TalsaraVariant.DigitalIn) return;
         if ((DateTime.UtcNow - lastPulse).TotalMilliseconds < AutoPulseMs) return;
         lastPulse = DateTime.UtcNow;
         // Each call toggles the input, so the counter rises on every second pulse.
@@ -577,9 +577,9 @@ public sealed class SimulatedTalsara
 
     private void Boot()
     {
-        // On RSC, outputs come from the self-reset snapshot, otherwise from repower when p1[2] is
+        // On DigitalOut, outputs come from the self-reset snapshot, otherwise from repower when p1[2] is
         // set after a power cycle, otherwise all off. Only bit 0 of each word is used.
-        if (Variant == TalsaraVariant.RSC)
+        if (Variant == TalsaraVariant.DigitalOut)
         {
             ushort[] values = null;
             if (p1[1] == 1 && p1[3] == 1)
@@ -623,8 +623,8 @@ public sealed class SimulatedTalsara
         // WriteRegister.
         byte[] response = function switch
         {
-            0x01 => Bits(function, outputs, reg, value, TalsaraVariant.RSC),
-            0x02 => Bits(function, inputs, reg, value, TalsaraVariant.RSIc),
+            0x01 => Bits(function, outputs, reg, value, TalsaraVariant.DigitalOut),
+            0x02 => Bits(function, inputs, reg, value, TalsaraVariant.DigitalIn),
             0x03 => Holding(hi, reg, value),
             0x04 => Input(hi, reg, value),
             0x05 => WriteCoil(reg, value),
@@ -652,10 +652,10 @@ public sealed class SimulatedTalsara
 
     private byte[] Bits(byte fc, bool[] source, int reg, int count, TalsaraVariant needed)
     {
-        // PLC Viewer 4.6: 1..channels are outputs on RSC, inputs on RSIc.
+        // PLC Viewer 4.6: 1..channels are outputs on DigitalOut, inputs on DigitalIn.
         int channels = TalsaraRegisters.ChannelCount(Variant);
         // reg is a 1-based channel, and bits are packed from bit 0 into one byte. Example: inputs
-        // 1–4 on RSIc as initialised give 0x09.
+        // 1–4 on DigitalIn as initialised give 0x09.
         if (Variant != needed || reg is < 1 or > 8 || count < 1 || reg - 1 + count > channels)
             return null;
         int packed = 0;
@@ -684,7 +684,7 @@ public sealed class SimulatedTalsara
         // exception instead of silence.
         if (V3 && reg >= 0x48 && reg <= 0x4F)
         {
-            if (Variant != TalsaraVariant.RSC && Variant != TalsaraVariant.RSCm)
+            if (Variant != TalsaraVariant.DigitalOut && Variant != TalsaraVariant.AnalogOut)
                 return new byte[] { 0x83, 0x02 };
             if (reg - 0x48 + count > 8)
                 return new byte[] { 0x83, 0x03 };
@@ -694,7 +694,7 @@ public sealed class SimulatedTalsara
         else if (V3 && reg >= 0x50 && reg <= 0x5F)
         {
             // USE v2.3.21: AI modes and statuses (Backdoor 2.3.21, p. 93).
-            if (Variant != TalsaraVariant.ORIC)
+            if (Variant != TalsaraVariant.AnalogIn)
                 return new byte[] { 0x83, 0x02 };
             // 0x50–0x57 read the eight AI modes and 0x58–0x5F their statuses.
             if (reg - 0x50 + count > 16)
@@ -734,7 +734,7 @@ public sealed class SimulatedTalsara
             for (int i = reg - 0xC0; i < reg - 0xC0 + count; i++)
                 values.Add(Diag[i]);
         }
-        else if (reg is >= 0x40 and < 0x48 && (Variant == TalsaraVariant.RSC || Variant == TalsaraVariant.RSCm || Variant == TalsaraVariant.RSIc))
+        else if (reg is >= 0x40 and < 0x48 && (Variant == TalsaraVariant.DigitalOut || Variant == TalsaraVariant.AnalogOut || Variant == TalsaraVariant.DigitalIn))
         {
             if (reg - 0x40 + count > 8)
                 return null;
@@ -751,14 +751,14 @@ public sealed class SimulatedTalsara
 
     private byte[] Input(int hi, int reg, int count)
     {
-        if (Variant == TalsaraVariant.ORIC || Variant == TalsaraVariant.RSCm)
+        if (Variant == TalsaraVariant.AnalogIn || Variant == TalsaraVariant.AnalogOut)
         {
             if (hi != 0 || count is < 1 or > 8)
                 return null;
-            // PLC Viewer 4.6: analog refs 0–7 on ORIC, 1–4 on RSCm; all
+            // PLC Viewer 4.6: analog refs 0–7 on AnalogIn, 1–4 on AnalogOut; all
             // channels return raw LSBs.
-            bool ai = Variant == TalsaraVariant.ORIC;
-            // ORIC takes references 0–7 over analogIn; RSCm takes references 1–4 over analogOut.
+            bool ai = Variant == TalsaraVariant.AnalogIn;
+            // AnalogIn takes references 0–7 over analogIn; AnalogOut takes references 1–4 over analogOut.
             int first = ai ? 0 : 1;
             int channels = ai ? 8 : 5;
             if (reg < first || reg > channels - 1)
@@ -770,8 +770,8 @@ public sealed class SimulatedTalsara
             var values = new List<ushort>();
             for (int k = 0; k < count; k++)
             {
-                // Reference reg maps to channel reg - 1, so ORIC reference 0 returns a leading 0.
-                // The loop stops after the first fixed word past the last channel. Example: RSCm
+                // Reference reg maps to channel reg - 1, so AnalogIn reference 0 returns a leading 0.
+                // The loop stops after the first fixed word past the last channel. Example: AnalogOut
                 // reg 1 with count 8 returns analogOut[0..4] and then 1032, six words in all.
                 int channel = reg - 1 + k;
                 if (channel < 0)
@@ -788,7 +788,7 @@ public sealed class SimulatedTalsara
             return Pdu(0x04, values.ToArray());
         }
 
-        if (Variant != TalsaraVariant.VIC)
+        if (Variant != TalsaraVariant.Vi3)
             return null;
         switch (hi)
         {
@@ -847,8 +847,8 @@ public sealed class SimulatedTalsara
 
     private byte[] WriteCoil(int reg, int value)
     {
-        // PLC Viewer 4.6: coil writes address outputs on RSC (1–channels).
-        if (Variant != TalsaraVariant.RSC || reg < 1 || reg > TalsaraRegisters.ChannelCount(Variant))
+        // PLC Viewer 4.6: coil writes address outputs on DigitalOut (1–channels).
+        if (Variant != TalsaraVariant.DigitalOut || reg < 1 || reg > TalsaraRegisters.ChannelCount(Variant))
             return null;
         // Example: 0xFF00 switches the coil on, while 0x0000 or any value with a high byte other
         // than 0xFF switches it off. The echo carries the high byte.
@@ -858,7 +858,7 @@ public sealed class SimulatedTalsara
 
     private byte[] WriteCoils(byte[] frame, int reg, int count)
     {
-        if (Variant != TalsaraVariant.RSC || reg < 1 || frame.Length < 8)
+        if (Variant != TalsaraVariant.DigitalOut || reg < 1 || frame.Length < 8)
             return null;
         // Coil states come from bit i of the first data byte only, so at most 8 coils are set.
         // Coils past the outputs are ignored.
@@ -878,8 +878,8 @@ public sealed class SimulatedTalsara
             // address (Backdoor 2.3.21, pp. 63–65).
             if (reg >= 0x85 && reg <= 0x91 && !V3P1Applies(reg))
                 return Exception06(0x02);
-            // Safe modes (USE v2.3.21): RSC 0x48–0x4F (0/1);
-            // V3-RSCm 0x48–0x4C (up to 1000). Other variants: illegal address.
+            // Safe modes (USE v2.3.21): DigitalOut 0x48–0x4F (0/1);
+            // V3-AnalogOut 0x48–0x4C (up to 1000). Other variants: illegal address.
             if (reg >= 0x48 && reg <= 0x4F && !SafeApplies(reg))
                 return Exception06(0x02);
             if (reg >= 0x48 && reg <= 0x4F && !SafeValueOk(value))
@@ -889,10 +889,10 @@ public sealed class SimulatedTalsara
                 if (!(lockEnabled && !keyWindowOpen))
                     return Exception06(0x03);
             }
-            // AI modes on V3-ORIC only, values 0/1 (USE v2.3.21, p. 93).
+            // AI modes on V3-AnalogIn only, values 0/1 (USE v2.3.21, p. 93).
             if (reg >= 0x50 && reg <= 0x5F)
             {
-                if (Variant != TalsaraVariant.ORIC || reg >= 0x58)
+                if (Variant != TalsaraVariant.AnalogIn || reg >= 0x58)
                     return Exception06(0x02);
             }
             // AI mode values above 1 are refused with 0x03, unless the write is locked; then the
@@ -902,9 +902,9 @@ public sealed class SimulatedTalsara
                 if (!(lockEnabled && !keyWindowOpen))
                     return Exception06(0x03);
             }
-            // RSIc counter resets are handled before the lock check; LockedAddress never protects
-            // them on RSIc.
-            if (Variant == TalsaraVariant.RSIc && reg >= 0x40 && reg <= 0x47)
+            // DigitalIn counter resets are handled before the lock check; LockedAddress never protects
+            // them on DigitalIn.
+            if (Variant == TalsaraVariant.DigitalIn && reg >= 0x40 && reg <= 0x47)
             {
                 // Counter reset: value must be 0 (Backdoor 2.3.21, p. 89).
                 if (value != 0)
@@ -993,22 +993,22 @@ public sealed class SimulatedTalsara
             return new byte[] { 0x06, 0x00, (byte)reg, (byte)(value >> 8), (byte)value };
         }
 
-        // Outside the V3 counter path, RSC and RSCm counters take any value; RSIc counters are not
+        // Outside the V3 counter path, DigitalOut and AnalogOut counters take any value; DigitalIn counters are not
         // writable here.
-        if (hi == 0 && reg is >= 0x40 and < 0x48 && (Variant == TalsaraVariant.RSC || Variant == TalsaraVariant.RSCm))
+        if (hi == 0 && reg is >= 0x40 and < 0x48 && (Variant == TalsaraVariant.DigitalOut || Variant == TalsaraVariant.AnalogOut))
         {
             repower[reg - 0x40] = (ushort)value;
             return new byte[] { 0x06, 0x00, (byte)reg, (byte)(value >> 8), (byte)value };
         }
 
-        // RSCm analog outputs use 1-based references up to the channel count.
-        if (hi == 0 && Variant == TalsaraVariant.RSCm && reg >= 1 && reg <= TalsaraRegisters.ChannelCount(Variant))
+        // AnalogOut analog outputs use 1-based references up to the channel count.
+        if (hi == 0 && Variant == TalsaraVariant.AnalogOut && reg >= 1 && reg <= TalsaraRegisters.ChannelCount(Variant))
         {
             analogOut[reg - 1] = (ushort)value;
             return new byte[] { 0x06, 0x00, (byte)reg, (byte)(value >> 8), (byte)value };
         }
 
-        if (Variant == TalsaraVariant.VIC && hi == 0x03)
+        if (Variant == TalsaraVariant.Vi3 && hi == 0x03)
         {
             // Words 12 and 13 go through WriteChipConfig as chip offsets 3 and 4, which keeps
             // calibration and its checksum in step.
@@ -1023,7 +1023,7 @@ public sealed class SimulatedTalsara
             }
         }
 
-        if (Variant == TalsaraVariant.VIC && hi == 0x04)
+        if (Variant == TalsaraVariant.Vi3 && hi == 0x04)
         {
             if (reg >= calibration.Length)
                 return null;
