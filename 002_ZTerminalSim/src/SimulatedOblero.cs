@@ -78,7 +78,6 @@ public sealed class SimulatedOblero
     {
         if (profile == null)
             throw new ArgumentNullException("profile");
-        Profile = profile;
         HardwareType = profile.HardwareType;
         firmwareRunning = StampOf(profile.Firmware);
         firmwareOriginal = firmwareRunning;
@@ -113,25 +112,17 @@ public sealed class SimulatedOblero
         ResetCause = 12;
     }
 
-    public BenchProfile Profile { get; }
     /// <summary>The board type at register 223, and the type A/B headers must carry.</summary>
     public byte HardwareType { get; }
-    public int CapsLevel { get; set; }
+    public int CapsLevel { get; }
     public ushort BlCaps { get; set; }
     public ushort BuildId { get; private set; }
     public int ResetCause { get; private set; }
     public byte UnitId => (byte)p1[0];
     public int MeterCount => p1[5];
-    public int P1(int index) => p1[index];
     public long NowMs => nowMs;
     public int TraceLevel => traceLevel;
-    public int Rounds { get; private set; }
-    public int PowerCycles { get; private set; }
-    public int OtaState => otaState;
-    public int OtaReason => otaReason;
-    public bool InLegacyLoader => loader != Loader.Off;
     public IList<string> ObisTable => eepromTable.ConvertAll(ObleroObisTable.DecodeRow);
-    public ObleroFirmwareStamp RunningFirmware => ObleroFirmwareStamp.FromRaw(firmwareRunning);
 
     /// <summary>
     /// The A/B session and the legacy loader take raw packets; everything else is Modbus.
@@ -143,14 +134,6 @@ public sealed class SimulatedOblero
     {
         nextFirmware = firmwareRaw;
         nextBuildId = buildId;
-    }
-
-    /// <summary>Replaces what meter <paramref name="meter"/> sends, one code(value*unit) per line.</summary>
-    public void SetMeterLines(int meter, params string[] lines)
-    {
-        meters[meter].Clear();
-        foreach (string line in lines)
-            meters[meter].Add(MeterLine.Parse(line));
     }
 
     // ---- Time -------------------------------------------------------------
@@ -191,7 +174,6 @@ public sealed class SimulatedOblero
     /// <summary>Turns the card off and on. A card in update mode starts its legacy loader.</summary>
     public void PowerCycle()
     {
-        PowerCycles++;
         ResetCause = 12;
         otaState = OtaIdle;
         if (loader != Loader.Off)
@@ -225,7 +207,6 @@ public sealed class SimulatedOblero
     /// mirrored to the modem while a trace is armed.</summary>
     private void Round()
     {
-        Rounds++;
         diag[8]++;
         IList<string> codes = ActiveCodes();
         for (int m = 0; m < MeterCount; m++)
@@ -803,18 +784,5 @@ public sealed class SimulatedOblero
         public string Text => Code + "(" + Digits + (Unit.Length > 0 ? "*" + Unit : "") + ")";
         /// <summary>The digits without the decimal point, as the data rows hold them.</summary>
         public uint Raw => uint.Parse(Digits.Replace(".", ""), CultureInfo.InvariantCulture);
-
-        public static MeterLine Parse(string line)
-        {
-            int open = line.IndexOf('(');
-            string value = line.Substring(open + 1, line.IndexOf(')') - open - 1);
-            int star = value.IndexOf('*');
-            string digits = star < 0 ? value : value.Substring(0, star);
-            string format = new string('0', digits.IndexOf('.') < 0 ? digits.Length : digits.IndexOf('.'));
-            if (digits.IndexOf('.') >= 0)
-                format += "." + new string('0', digits.Length - digits.IndexOf('.') - 1);
-            return new MeterLine(line.Substring(0, open), double.Parse(digits, CultureInfo.InvariantCulture),
-                star < 0 ? "" : value.Substring(star + 1), format, 0);
-        }
     }
 }
