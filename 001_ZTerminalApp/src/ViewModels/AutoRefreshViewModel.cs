@@ -74,7 +74,7 @@ namespace ZTerminal.App.ViewModels
 
             // Both stop steps raise the change events so the toggle shows off; other steps are
             // silent.
-            if (step == AutoRefreshStep.StopLinkLost || step == AutoRefreshStep.StopHidden)
+            if (step == AutoRefreshStep.StoppedNoLink || step == AutoRefreshStep.StoppedHidden)
             {
                 Changed();
                 return AutoRefresh.StopText(step);

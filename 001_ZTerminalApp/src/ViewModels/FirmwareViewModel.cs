@@ -255,9 +255,9 @@ namespace ZTerminal.App.ViewModels
 			NeedsDetect = device == null;
 			FileCheck check = FirmwareStartPlan.Check(image, device, UnitId);
 			MatchText = check.Sentence;
-			MatchIsGood = check.Match == FileMatch.Good;
-			MatchIsBad = check.Match == FileMatch.Bad;
-			string mismatchNow = check.Match == FileMatch.Bad
+			MatchIsGood = check.Match == FileMatch.Matches;
+			MatchIsBad = check.Match == FileMatch.Mismatch;
+			string mismatchNow = check.Match == FileMatch.Mismatch
 				? ("firmware: " + check.Sentence + " (file hw " + image.HeaderHardwareType.ToString(CultureInfo.InvariantCulture) + ")")
 				: "";
 			// The warning goes through mismatchLog because Refresh runs on every unit, file and
@@ -395,7 +395,7 @@ namespace ZTerminal.App.ViewModels
 						ResultIsGood = false;
 						return;
 					}
-					if (route.Kind == StartRouteKind.AskRecovery)
+					if (route.Kind == StartRouteKind.Recover)
 					{
 						AskRecovery(img, target, unit);
 						return;
@@ -563,7 +563,7 @@ namespace ZTerminal.App.ViewModels
 				ResultIsGood = false;
 				return;
 			}
-			if (decision.Path == ObleroUploadPath.AbV3)
+			if (decision.Path == ObleroUploadPath.AB)
 			{
 				int? expected = ObleroBuildRecord.Lookup(img.FilePath, img.Sha256Prefix);
 				log.Info("firmware: expected BUILD_ID " + (expected.HasValue ? expected.Value.ToString(CultureInfo.InvariantCulture) : "not known (no BUILD_KAYIT.txt line for this file)"));
@@ -647,7 +647,7 @@ namespace ZTerminal.App.ViewModels
 			for (int i = 0; i <= last; i++)
 				if (Steps[i].State == "now")
 					current = i;
-			if (r.Outcome == ObleroOtaOutcome.RefusedDevice || r.Outcome == ObleroOtaOutcome.RefusedFile)
+			if (r.Outcome == ObleroOtaOutcome.NoStaging || r.Outcome == ObleroOtaOutcome.ImageRejected)
 				current = 0;
 			Mark(current, "failed", "");
 		}
@@ -727,7 +727,7 @@ namespace ZTerminal.App.ViewModels
 			pendingImage = null;
 			int? expected = ObleroBuildRecord.Lookup(img.FilePath, img.Sha256Prefix);
 			log.Info("firmware: expected BUILD_ID " + (expected.HasValue ? expected.Value.ToString(CultureInfo.InvariantCulture) : "not known (no BUILD_KAYIT.txt line for this file)"));
-			if (decision.Path == ObleroUploadPath.AbV3)
+			if (decision.Path == ObleroUploadPath.AB)
 				RunAb(img, (byte)pendingHardwareType, pendingUnit, expected);
 			else
 				RunLegacy(img, FirmwareTarget.Oblero, pendingMethod, expected, pendingUnit);
@@ -794,7 +794,7 @@ namespace ZTerminal.App.ViewModels
 			for (int i = 0; i <= last; i++)
 				if (Steps[i].State == "now")
 					current = i;
-			if (r.Outcome == ObleroOtaOutcome.RefusedDevice)
+			if (r.Outcome == ObleroOtaOutcome.NoStaging)
 				current = 0;
 			Mark(current, "failed", "");
 		}
@@ -935,7 +935,7 @@ namespace ZTerminal.App.ViewModels
 				// marked failed and the table note is skipped.
 				BuildIdVerdict verdict = FirmwareUploadPlan.CheckBuild(expected, after);
 				log.Info("firmware: BUILD_ID " + verdict + (after != null ? " (device " + after.BuildId.ToString(CultureInfo.InvariantCulture) + ")" : ""));
-				if (verdict == BuildIdVerdict.Mismatch)
+				if (verdict == BuildIdVerdict.Different)
 				{
 					ResultIsGood = false;
 					ResultText = FirmwareUploadPlan.BuildSentence(expected.Value, after.BuildId);
@@ -955,7 +955,7 @@ namespace ZTerminal.App.ViewModels
 			for (int i = 0; i <= last; i++)
 				if (Steps[i].State == "now")
 					current = i;
-			if (r.Outcome == LegacyOutcome.RefusedDevice)
+			if (r.Outcome == LegacyOutcome.ImageRejected)
 				current = 0;
 			Mark(current, "failed", "");
 		}

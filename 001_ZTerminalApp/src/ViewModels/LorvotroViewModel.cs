@@ -115,7 +115,7 @@ namespace ZTerminal.App.ViewModels
                         foreach (var m in Session().Poll(ListenPollMs))
                         {
                             // Only frames classified as wM-Bus packets reach the list.
-                            if (LorvotroWmBus.Classify(m) != LorvotroResponseKind.WmBusPacket)
+                            if (LorvotroWmBus.Classify(m) != LorvotroResponseKind.PacketReceived)
                                 continue;
                             LorvotroPacket packet;
                             try
@@ -892,9 +892,9 @@ namespace ZTerminal.App.ViewModels
                 owners.Add(d.Source);
             }
             var action = LorvotroPacketRowMatch.Decide(cells, owners, result, out var at);
-            if (action == LorvotroPacketRowAction.Existing)
+            if (action == LorvotroPacketRowAction.Update)
                 Devices[at].UpdateMonitoring(result);
-            else if (action == LorvotroPacketRowAction.New)
+            else if (action == LorvotroPacketRowAction.Add)
                 Devices.Add(new LorvotroDeviceRowViewModel(result));
             UpdateDeviceSummaries();
             if (oldestLeads)
@@ -1014,7 +1014,7 @@ namespace ZTerminal.App.ViewModels
                 {
                     LorvotroBtConnectResult.Connected => "connected to " + address,
                     LorvotroBtConnectResult.Failed => "connection to " + address + " failed",
-                    LorvotroBtConnectResult.Lost => "connection went down",
+                    LorvotroBtConnectResult.ConnectionDown => "connection went down",
                     _ => "the module answered something the tool does not know",
                 };
                 BtStatus = BtConnectState;

@@ -134,7 +134,7 @@ public partial class ObleroViewModel : ObservableObject, IScreenShown
         {
             var row = rows.Find(r => r.Register == setting.Register);
             (setting.Card == ObleroSettingCard.MeterReading ? MeterReadingRows
-                : setting.Card == ObleroSettingCard.Modbus ? ModbusRows
+                : setting.Card == ObleroSettingCard.ModbusAndDevice ? ModbusRows
                 : InitRows).Add(row);
         }
         // Wanted-value edits redo the write summary. Device-value changes redo the OBIS limits,
@@ -267,7 +267,7 @@ public partial class ObleroViewModel : ObservableObject, IScreenShown
         // Next receives the time, whether the values tab is shown, and whether the line is
         // unavailable.
         if (autoRefresh.Next(DateTime.Now, SelectedTab == RegisterValuesTab, !CanUse))
-            ReadRegisterValues(ObleroValuesTrigger.Auto);
+            ReadRegisterValues(ObleroValuesTrigger.AutoRefresh);
     }
 
     [RelayCommand]
@@ -277,7 +277,7 @@ public partial class ObleroViewModel : ObservableObject, IScreenShown
         SelectedMeter = choice.Index;
         MarkMeterChoice();
         // Choosing a meter reads its values right away, but only while the line is free.
-        if (CanUse) ReadRegisterValues(ObleroValuesTrigger.Meter);
+        if (CanUse) ReadRegisterValues(ObleroValuesTrigger.MeterChoice);
     }
 
     void MarkMeterChoice()
@@ -451,7 +451,7 @@ public partial class ObleroViewModel : ObservableObject, IScreenShown
                 log.Info("OBLERO v2.x identity: " + ObleroV2.SilentProbeText + " (no diagnostics block, no write lock)");
                 IdentityDetail = "OBLERO v2.x · uptime " + ObleroMonitoring.UptimeText(monitoring!.UptimeSeconds)
                                                   + " · IEC reads OK " + monitoring.IecReadsOk;
-                LockText = ObleroSettingsScreen.LockBarText(obleroV2: true, writeLockOn: false);
+                LockText = ObleroSettingsScreen.LockBarText(v2: true, lockOn: false);
                 FillMonitoring(monitoring);
             }
             else
@@ -464,7 +464,7 @@ public partial class ObleroViewModel : ObservableObject, IScreenShown
                                   + " · uptime " + id.Diagnostics.UptimeMinutes + " min"
                                   + " · OBIS " + ObleroDiagnostics.ObisSourceText(id.Diagnostics.ObisSource)
                                   + " " + id.Diagnostics.ObisRows + " rows";
-                LockText = ObleroSettingsScreen.LockBarText(obleroV2: false, writeLockOn: !id.Diagnostics.WriteLockOff);
+                LockText = ObleroSettingsScreen.LockBarText(v2: false, lockOn: !id.Diagnostics.WriteLockOff);
                 if (!id.Diagnostics.WriteLockOff)
                     log.Info("OBLERO write lock on: " + id.Diagnostics.WriteWindowSecondsLeft + " s window, "
                         + id.Diagnostics.WriteRefusals + " refusals");
@@ -849,7 +849,7 @@ public partial class ObleroViewModel : ObservableObject, IScreenShown
     /// directly with their own trigger.
     /// </summary>
     public IRelayCommand ReadRegisterValuesCommand => readRegisterValuesCommand
-        ?? (readRegisterValuesCommand = new RelayCommand(() => ReadRegisterValues(ObleroValuesTrigger.Button)));
+        ?? (readRegisterValuesCommand = new RelayCommand(() => ReadRegisterValues(ObleroValuesTrigger.ReadValuesButton)));
 
     void ReadRegisterValues(ObleroValuesTrigger trigger)
     {
@@ -1878,7 +1878,7 @@ public partial class ObleroViewModel : ObservableObject, IScreenShown
                 TabAutoRead.Once(CanUse, Monitoring.Count == 0, () => ReadMonitoringCommand.Execute(null));
                 break;
             case RegisterValuesTab:
-                TabAutoRead.Once(CanUse, RegisterValues.Count == 0, () => ReadRegisterValues(ObleroValuesTrigger.Tab));
+                TabAutoRead.Once(CanUse, RegisterValues.Count == 0, () => ReadRegisterValues(ObleroValuesTrigger.TabShown));
                 break;
         }
     }

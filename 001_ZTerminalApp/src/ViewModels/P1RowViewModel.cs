@@ -20,7 +20,7 @@ public partial class P1RowViewModel : ObservableObject
     {
         Register = register;
         // Runs the lookup once up front so that Setting is filled in before any binding reads it.
-        SetGeneration(ObleroGeneration.NewWords);
+        SetGeneration(ObleroGeneration.Gen3);
     }
 
     public ushort Register { get; private set; }
@@ -103,7 +103,7 @@ public partial class P1RowViewModel : ObservableObject
         // come from the newest words instead.
         Setting = row
             ?? ObleroSettingsScreen.Row(
-                   Register, ObleroGeneration.NewWords);
+                   Register, ObleroGeneration.Gen3);
         Name = Setting.Label;
         RefreshHint();
         // Setting raises no change of its own, so every property read through it is raised here.

@@ -29,14 +29,14 @@ public sealed partial class PowerUpRowViewModel : ObservableObject
     public int Offset => 64 + Index;
     public TalsaraVariant Variant { get; }
     /// <summary>The row name — channel on the M board, output name otherwise.</summary>
-    public string Name => Variant == TalsaraVariant.M
+    public string Name => Variant == TalsaraVariant.DigitalIn
         ? TalsaraIoScreen.ChannelName(Number)
         : TalsaraIoScreen.OutputName(Number);
     public string Tip => TalsaraIoScreen.AddressTip(Offset);
     /// <summary>True in the digital column.</summary>
-    public bool IsDigital => Variant == TalsaraVariant.L;
+    public bool IsDigital => Variant == TalsaraVariant.DigitalOut;
     /// <summary>True in the analog column.</summary>
-    public bool IsAnalog => Variant == TalsaraVariant.A;
+    public bool IsAnalog => Variant == TalsaraVariant.AnalogOut;
     public IList<string> Choices => TalsaraIoScreen.PowerUpChoices;
 
     /// <summary>The power-up value as the controller reported it — "<empty>" when nothing is configured.</summary>

@@ -6,8 +6,6 @@ using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
-using ZTerminal.App.Logging;
-
 namespace ZTerminal.App.ViewModels;
 
 /// <summary>
@@ -169,12 +167,12 @@ public partial class ShellViewModel : ObservableObject
         };
         // A device read by Overview counts as identified; survey rows below are passed as not
         // identified.
-        Overview.DeviceRead += d => Firmware.KnowDevice(d, identified: true);
+        Overview.DeviceRead += d => Firmware.KnowDevice(d, selectUnit: true);
         // A second handler on the same event; both run after each survey.
         Overview.SurveyFinished += rows =>
         {
             foreach (var r in rows)
-                Firmware.KnowDevice(Bootloader.FirmwareDevice.FromSurveyRow(r, "Overview"), identified: false);
+                Firmware.KnowDevice(Bootloader.FirmwareDevice.FromSurveyRow(r, "Overview"), selectUnit: false);
         };
         // Selecting last means the real pages and all handlers are in place when
         // OnSelectedNavChanged sets the Terminal as page and applies reader state.

@@ -21,11 +21,11 @@ public partial class TalsaraIoViewModel : TalsaraScreenViewModel
     private const int TabDiagnostics = 4;
 
     [ObservableProperty]
-    private TalsaraVariant variant = TalsaraVariant.Talsara200;
+    private TalsaraVariant variant = TalsaraVariant.DigitalOut;
     [ObservableProperty]
     private string ioNote = "";
     [ObservableProperty]
-    private TalsaraAnalogInputType analogInputType = TalsaraAnalogInputType.Ma420;
+    private TalsaraAnalogInputType analogInputType = TalsaraAnalogInputType.Current0To20mA;
     [ObservableProperty]
     private string probeNote = "";
     [ObservableProperty]
@@ -144,9 +144,9 @@ public partial class TalsaraIoViewModel : TalsaraScreenViewModel
 
     public TalsaraIoViewModel(ConnectionViewModel connection, SessionLog log) : base(connection, log)
     {
-        Variants = new[] { new TalsaraVariantChoice(TalsaraVariant.Talsara200), new TalsaraVariantChoice(TalsaraVariant.Talsara221),
-                           new TalsaraVariantChoice(TalsaraVariant.Talsara230), new TalsaraVariantChoice(TalsaraVariant.Talsara240) };
-        AnalogInputTypes = new[] { TalsaraAnalogInputType.Ma420, TalsaraAnalogInputType.Rtd };
+        Variants = new[] { new TalsaraVariantChoice(TalsaraVariant.DigitalOut), new TalsaraVariantChoice(TalsaraVariant.DigitalIn),
+                           new TalsaraVariantChoice(TalsaraVariant.AnalogIn), new TalsaraVariantChoice(TalsaraVariant.AnalogOut) };
+        AnalogInputTypes = new[] { TalsaraAnalogInputType.Current0To20mA, TalsaraAnalogInputType.Voltage0To10V };
         DigitalOutputs = new ObservableCollection<ChannelViewModel>();
         DigitalInputs = new ObservableCollection<ChannelViewModel>();
         AnalogChannels = new ObservableCollection<ChannelViewModel>();
@@ -250,8 +250,8 @@ public partial class TalsaraIoViewModel : TalsaraScreenViewModel
         bool ok = Busy("auto refresh digital", () =>
         {
             TalsaraDevice d = Device();
-            if (v == TalsaraVariant.Talsara200) { outs = d.ReadDigitalOutputs(TalsaraRegisters.ChannelCount(v)); }
-            if (v == TalsaraVariant.Talsara221) { ins = d.ReadDigitalInputs(TalsaraRegisters.ChannelCount(v)); }
+            if (v == TalsaraVariant.DigitalOut) { outs = d.ReadDigitalOutputs(TalsaraRegisters.ChannelCount(v)); }
+            if (v == TalsaraVariant.DigitalIn) { ins = d.ReadDigitalInputs(TalsaraRegisters.ChannelCount(v)); }
             tamam = true;
         }, AutoAfter(AutoDigital, "auto refresh digital", () => tamam, () => ApplyDigital(outs, ins)));
         // A false result from Busy means the job did not run. AutoDigital is told through
@@ -338,17 +338,17 @@ public partial class TalsaraIoViewModel : TalsaraScreenViewModel
     public IList<TalsaraVariantChoice> Variants { get; private set; } = null!;
     public string VariantMacro { get { return TalsaraVariantNames.FirmwareMacro(Variant); } }
     public IList<TalsaraAnalogInputType> AnalogInputTypes { get; private set; } = null!;
-    public bool HasDigitalOut { get { return Variant == TalsaraVariant.Talsara200; } }
-    public bool HasDigitalIn { get { return Variant == TalsaraVariant.Talsara221; } }
-    public bool HasAnalogIn { get { return Variant == TalsaraVariant.Talsara230; } }
-    public bool HasAnalogOut { get { return Variant == TalsaraVariant.Talsara240; } }
+    public bool HasDigitalOut { get { return Variant == TalsaraVariant.DigitalOut; } }
+    public bool HasDigitalIn { get { return Variant == TalsaraVariant.DigitalIn; } }
+    public bool HasAnalogIn { get { return Variant == TalsaraVariant.AnalogIn; } }
+    public bool HasAnalogOut { get { return Variant == TalsaraVariant.AnalogOut; } }
     public bool HasAnalog { get { return HasAnalogIn || HasAnalogOut; } }
     public bool HasDigital { get { return HasDigitalOut || HasDigitalIn; } }
     public bool HasRepower
     {
-        get { return Variant == TalsaraVariant.Talsara200 || Variant == TalsaraVariant.Talsara240 || Variant == TalsaraVariant.Talsara221; }
+        get { return Variant == TalsaraVariant.DigitalOut || Variant == TalsaraVariant.AnalogOut || Variant == TalsaraVariant.DigitalIn; }
     }
-    public bool RepowerIsPulseCount { get { return Variant == TalsaraVariant.Talsara221; } }
+    public bool RepowerIsPulseCount { get { return Variant == TalsaraVariant.DigitalIn; } }
     public string RepowerTitle
     {
         get
@@ -365,7 +365,7 @@ public partial class TalsaraIoViewModel : TalsaraScreenViewModel
     {
         get
         {
-            if (Variant == TalsaraVariant.Talsara240)
+            if (Variant == TalsaraVariant.AnalogOut)
             {
                 return "Each output starts at this value (0..1000). Writing here does not move the live output.";
             }
@@ -377,7 +377,7 @@ public partial class TalsaraIoViewModel : TalsaraScreenViewModel
                                        : "After a power cut, each output starts from its value below. Writing here does not move the live output.";
         }
     }
-    public string PowerUpColumn { get { return Variant == TalsaraVariant.Talsara240 ? "At power-up (0..1000)" : "At power-up"; } }
+    public string PowerUpColumn { get { return Variant == TalsaraVariant.AnalogOut ? "At power-up (0..1000)" : "At power-up"; } }
     [RelayCommand]
     private void Discover()
     {
@@ -1207,10 +1207,10 @@ public partial class TalsaraIoViewModel : TalsaraScreenViewModel
                             // the watchdog.
                             g.WriteP1(0x82, step.Value);
                             break;
-                        case TalsaraOutputStepKind.SaveOnReset:
+                        case TalsaraOutputStepKind.RestoreAfterRestart:
                             g.WriteP1(0x81, step.Value);
                             break;
-                        case TalsaraOutputStepKind.Safe:
+                        case TalsaraOutputStepKind.SafeValue:
                             g.WriteSafeValue(v, step.Index, (ushort)step.Value);
                             break;
                         case TalsaraOutputStepKind.Watchdog:
@@ -1342,8 +1342,8 @@ public partial class TalsaraIoViewModel : TalsaraScreenViewModel
         });
     }
 
-    public bool HasOutputSettings { get { return Variant == TalsaraVariant.Talsara200 || Variant == TalsaraVariant.Talsara240; } }
-    public bool RepowerInIo { get { return Variant == TalsaraVariant.Talsara221; } }
+    public bool HasOutputSettings { get { return Variant == TalsaraVariant.DigitalOut || Variant == TalsaraVariant.AnalogOut; } }
+    public bool RepowerInIo { get { return Variant == TalsaraVariant.DigitalIn; } }
     [RelayCommand]
     private void WriteSaveOnReset()
     {
@@ -1424,8 +1424,8 @@ public partial class TalsaraIoViewModel : TalsaraScreenViewModel
         Busy("read I/O", () =>
         {
             TalsaraDevice d = Device();
-            if (v == TalsaraVariant.Talsara200) { outs = d.ReadDigitalOutputs(TalsaraRegisters.ChannelCount(v)); }
-            if (v == TalsaraVariant.Talsara221) { ins = d.ReadDigitalInputs(TalsaraRegisters.ChannelCount(v)); }
+            if (v == TalsaraVariant.DigitalOut) { outs = d.ReadDigitalOutputs(TalsaraRegisters.ChannelCount(v)); }
+            if (v == TalsaraVariant.DigitalIn) { ins = d.ReadDigitalInputs(TalsaraRegisters.ChannelCount(v)); }
             if (HasAnalog) { analog = d.ReadAnalog(TalsaraRegisters.ChannelCount(v)); }
             if (HasRepower) { repower = d.ReadRepowerRegisters(Variant); }
             checks = d.ReadAnalogChecks(ayar, v);
@@ -1564,11 +1564,11 @@ public partial class TalsaraIoViewModel : TalsaraScreenViewModel
         Busy("read digital", () =>
         {
             TalsaraDevice d = Device();
-            if (v == TalsaraVariant.Talsara200)
+            if (v == TalsaraVariant.DigitalOut)
             {
                 outs = d.ReadDigitalOutputs(TalsaraRegisters.ChannelCount(v));
             }
-            if (v == TalsaraVariant.Talsara221)
+            if (v == TalsaraVariant.DigitalIn)
             {
                 ins = d.ReadDigitalInputs(TalsaraRegisters.ChannelCount(v));
             }

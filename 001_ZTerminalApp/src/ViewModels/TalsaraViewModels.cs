@@ -81,7 +81,7 @@ public partial class SafeValueRowViewModel : ObservableObject
     public int Number { get; }
     public string Name => TalsaraIoScreen.OutputName(Number);
     public TalsaraVariant Variant { get; }
-    public bool IsAnalog => Variant == TalsaraVariant.Linear;
+    public bool IsAnalog => Variant == TalsaraVariant.AnalogOut;
     public IList<string> Choices => TalsaraIoScreen.SafeChoices(Variant);
 
     public event Action? Changed;

@@ -521,7 +521,7 @@ namespace ZTerminal.App.ViewModels
                 plan.LineDelayMs = GapMs;
                 plan.SocketDelayMs = connection.SendDelayMs;
                 plan.Differentiate = connection.Differentiate;
-                plan.Frame = IsLorvotroFrame ? SendFrame.Lorvotro : SendFrame.Raw;
+                plan.Frame = IsLorvotroFrame ? SendFrame.LorvotroWmBusTx : SendFrame.Raw;
                 // The index is clamped into TxModeCodes, so a combo with no selection (-1) uses
                 // the first code.
                 plan.LorvotroTxMode = LorvotroWmBus.TxModeCodes[Math.Max(0, Math.Min(LorvotroWmBus.TxModeCodes.Length - 1, LorvotroTxModeIndex))];
