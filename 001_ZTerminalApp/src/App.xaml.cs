@@ -73,14 +73,14 @@ public partial class App : Application
         if (variant != null)
         {
             var talsara = new SimulatedTalsara(variant.Value);
-            stream = new SimulatedObleroStream(talsara) { Idle = ms => talsara.AdvanceMs(ms) };
+            stream = new SimulatedObleroStream(talsara) { Idle = Paced(ms => talsara.AdvanceMs(ms)) };
             label = "TALSARA " + TalsaraVariantNames.Text(variant.Value);
         }
         else if (sim == "--sim=oblero-v2")
         {
             var v2 = new SimulatedObleroV2();
             // The v2 card counts whole seconds; Idle hands over the read timeout in ms.
-            stream = new SimulatedObleroStream(v2) { Idle = ms => v2.AdvanceSeconds(ms / 1000) };
+            stream = new SimulatedObleroStream(v2) { Idle = Paced(ms => v2.AdvanceSeconds(ms / 1000)) };
             label = "OBLERO RTU v2";
         }
         else if (sim == "--sim=lorvotro")
@@ -93,9 +93,19 @@ public partial class App : Application
             // Plain --sim, and any other value, is the bench the project names.
             var profile = BenchProfile.ObleroV30();
             var device = new SimulatedOblero(profile);
-            stream = new SimulatedObleroStream(device) { Idle = device.AdvanceMs };
+            stream = new SimulatedObleroStream(device) { Idle = Paced(device.AdvanceMs) };
             label = profile.ToString();
         }
         connection.AttachSimulated(new StreamLink(label, stream), label);
     }
+
+    /// <summary>
+    /// A silent read waits out its timeout as a port would, so the bench's time keeps pace with the
+    /// clock and an idle reader does not spin.
+    /// </summary>
+    private static Action<int> Paced(Action<int> advance) => ms =>
+    {
+        Thread.Sleep(ms);
+        advance(ms);
+    };
 }
