@@ -36,7 +36,7 @@ namespace ZTerminal.Sim
         {
             // Null or empty frames are dropped, so Read never dequeues an empty reply.
             if (frame == null || frame.Length == 0) return;
-            replies.Enqueue(frame);
+            lock (replies) replies.Enqueue(frame);
         }
 
         public override bool CanRead { get { return true; } }
@@ -50,6 +50,13 @@ namespace ZTerminal.Sim
         /// collected into lines for the Bluetooth module. Replies of both are queued for
         /// reading.</summary>
         public override void Write(byte[] buffer, int offset, int count)
+        {
+            // The terminal reads on its own thread while another writes, so a write and a read
+            // take turns on the modules and the queue.
+            lock (replies) WriteInTurn(buffer, offset, count);
+        }
+
+        private void WriteInTurn(byte[] buffer, int offset, int count)
         {
             for (int i = 0; i < count; i++)
             {
@@ -95,6 +102,11 @@ namespace ZTerminal.Sim
         }
 
         public override int Read(byte[] buffer, int offset, int count)
+        {
+            lock (replies) return ReadInTurn(buffer, offset, count);
+        }
+
+        private int ReadInTurn(byte[] buffer, int offset, int count)
         {
             if (current == null || position >= current.Length)
             {

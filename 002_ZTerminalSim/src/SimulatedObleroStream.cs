@@ -55,6 +55,12 @@ public sealed class SimulatedObleroStream : System.IO.Stream
     public override int WriteTimeout { get; set; }
     public override void Write(byte[] buffer, int offset, int count)
     {
+        // The terminal reads on its own thread while another writes, so a write and a read take
+        // turns on the device and its queue.
+        lock (replies) WriteInTurn(buffer, offset, count);
+    }
+    private void WriteInTurn(byte[] buffer, int offset, int count)
+    {
         // Copied so that a caller reusing its buffer cannot change LastWritten.
         var frame = new byte[count];
         System.Array.Copy(buffer, offset, frame, 0, count);
@@ -68,6 +74,10 @@ public sealed class SimulatedObleroStream : System.IO.Stream
     /// before the read is allowed to time out.</summary>
     public System.Action<int> Idle { get; set; }
     public override int Read(byte[] buffer, int offset, int count)
+    {
+        lock (replies) return ReadInTurn(buffer, offset, count);
+    }
+    private int ReadInTurn(byte[] buffer, int offset, int count)
     {
         // A read never spans two replies. A reply longer than count is handed out over several
         // reads.

@@ -361,7 +361,7 @@ namespace ZTerminal.Lorvotro
             return "\"" + value.Replace("\"", "\"\"") + "\"";
         }
 
-        private static string[] SplitCsvLine(string line)
+        internal static string[] SplitCsvLine(string line)
         {
             List<string> cells = new List<string>();
             StringBuilder current = new StringBuilder();

@@ -42,7 +42,11 @@ public static class SpreadsheetReader
         return sheets.Count > 0 ? sheets[0] : new List<string[]>();
     }
 
-    private static List<List<string[]>> ReadSheets(string path, out List<string> names)
+    /// <summary>
+    /// Every sheet in workbook order, with its name at the same index of <paramref name="names"/>;
+    /// rows as in <see cref="ReadFirstSheet"/>.
+    /// </summary>
+    public static List<List<string[]>> ReadSheets(string path, out List<string> names)
     {
         List<List<string[]>> sheets = new List<List<string[]>>();
         names = new List<string>();
