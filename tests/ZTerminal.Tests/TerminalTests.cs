@@ -198,7 +198,8 @@ public class TerminalTests
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         SimulatedObleroV2 device = new SimulatedObleroV2();
         TcpClient peer = null;
-        Task gateway = Task.Run(() =>
+        // A thread of its own: on a busy test run the pool may start a queued task too late.
+        Task gateway = Task.Factory.StartNew(() =>
         {
             peer = listener.AcceptTcpClient();
             NetworkStream stream = peer.GetStream();
@@ -213,7 +214,7 @@ public class TerminalTests
                 }
             }
             catch (IOException) { } // the test pulls the cable under this read
-        });
+        }, TaskCreationOptions.LongRunning);
 
         LinkOpenResult opened = LinkOpener.OpenWithRetry(() => new List<ILink> { new TcpLink("127.0.0.1", port) },
             () => false, 2000, CancellationToken.None, null, null);
