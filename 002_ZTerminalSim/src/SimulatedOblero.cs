@@ -312,15 +312,7 @@ public sealed class SimulatedOblero
         return ModbusRequest.Rtu(unit, pdu);
     }
 
-    private static bool IsTrigger(byte[] frame)
-    {
-        if (frame.Length != PacketChannel.TriggerFrame.Length)
-            return false;
-        for (int i = 0; i < frame.Length; i++)
-            if (frame[i] != PacketChannel.TriggerFrame[i])
-                return false;
-        return true;
-    }
+    private static bool IsTrigger(byte[] frame) => frame.AsSpan().SequenceEqual(PacketChannel.TriggerFrame);
 
     private static byte[] Exception(byte function, int code) => new[] { (byte)(function | 0x80), (byte)code };
 
@@ -677,7 +669,7 @@ public sealed class SimulatedOblero
             return Ack();
         if (otaIdx == 0)
         {
-            int size = block[0] | block[1] << 8 | block[2] << 16 | block[3] << 24;
+            int size = BitConverter.ToInt32(block, 0);
             if (block[2] != 0 || block[3] != 0 || block[6] != HardwareType || size % PacketBytes != 0
                 || size <= FirmwareImage.ObleroApplicationStart || size > staging.Length)
             {
@@ -715,7 +707,7 @@ public sealed class SimulatedOblero
             return new[] { PacketChannel.Xon };
         if (loaderIdx == 0)
         {
-            int size = block[0] | block[1] << 8 | block[2] << 16 | block[3] << 24;
+            int size = BitConverter.ToInt32(block, 0);
             if (block[6] != LegacyHardwareType || size <= 0 || size % PacketBytes != 0)
                 return new[] { PacketChannel.Xon };
             loaderSize = size;
