@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using ZTerminal.App.Services;
@@ -52,7 +53,7 @@ public partial class App : Application
     /// <summary>
     /// The simulated bench an argument beginning with --sim asks for, attached in place of a
     /// port: --sim is an OBLERO RTU v3.0; --sim=oblero-v2, --sim=talsara-do, -di, -ai, -ao, -vi
-    /// and --sim=lorvotro the others. The stream's Idle moves the simulated device's time.
+    /// and --sim=lorvotro the others. The simulated device's time follows the clock from here on.
     /// </summary>
     private static void AttachBench(string[] args, ConnectionViewModel connection)
     {
@@ -72,20 +73,28 @@ public partial class App : Application
         string label;
         if (variant != null)
         {
-            var talsara = new SimulatedTalsara(variant.Value);
-            stream = new SimulatedObleroStream(talsara) { Idle = Paced(ms => talsara.AdvanceMs(ms)) };
+            // The four TALSARA IO benches are v3 units, so their v3 parts and in-place update run.
+            var talsara = new SimulatedTalsara(variant.Value) { V3 = variant != TalsaraVariant.Vi3 };
+            stream = Clocked(new SimulatedObleroStream(talsara), ms => talsara.AdvanceMs(ms));
             label = "TALSARA " + TalsaraVariantNames.Text(variant.Value);
         }
         else if (sim == "--sim=oblero-v2")
         {
             var v2 = new SimulatedObleroV2();
-            // The v2 card counts whole seconds; Idle hands over the read timeout in ms.
-            stream = new SimulatedObleroStream(v2) { Idle = Paced(ms => v2.AdvanceSeconds(ms / 1000)) };
+            // The v2 card counts whole seconds, so the part of a second left over is carried.
+            long carriedMs = 0;
+            stream = Clocked(new SimulatedObleroStream(v2), ms =>
+            {
+                carriedMs += ms;
+                v2.AdvanceSeconds((int)(carriedMs / 1000));
+                carriedMs %= 1000;
+            });
             label = "OBLERO RTU v2";
         }
         else if (sim == "--sim=lorvotro")
         {
-            stream = new SimulatedLorvotroStream(new SimulatedLorvotro());
+            // The module keeps no time, so a silent read only waits out its timeout.
+            stream = new SimulatedLorvotroStream(new SimulatedLorvotro()) { Idle = ms => Thread.Sleep(ms) };
             label = "LORVOTRO";
         }
         else
@@ -93,19 +102,35 @@ public partial class App : Application
             // Plain --sim, and any other value, is the bench the project names.
             var profile = BenchProfile.ObleroV30();
             var device = new SimulatedOblero(profile);
-            stream = new SimulatedObleroStream(device) { Idle = Paced(device.AdvanceMs) };
+            stream = Clocked(new SimulatedObleroStream(device), ms => device.AdvanceMs((int)ms));
             label = profile.ToString();
         }
         connection.AttachSimulated(new StreamLink(label, stream), label);
     }
 
     /// <summary>
-    /// A silent read waits out its timeout as a port would, so the bench's time keeps pace with the
-    /// clock and an idle reader does not spin.
+    /// The bench's time follows the wall clock from one stopwatch: before each request, and after
+    /// each silent read (which waits out its timeout as a port would, so an idle reader does not
+    /// spin), the device is brought up to the time that has passed. The program may wait without
+    /// reading at all, as after a COMMIT. Both hooks run under the stream's lock, never beside a
+    /// request.
     /// </summary>
-    private static Action<int> Paced(Action<int> advance) => ms =>
+    private static SimulatedObleroStream Clocked(SimulatedObleroStream stream, Action<long> advance)
     {
-        Thread.Sleep(ms);
-        advance(ms);
-    };
+        var clock = Stopwatch.StartNew();
+        long advancedMs = 0;
+        Action catchUp = () =>
+        {
+            long nowMs = clock.ElapsedMilliseconds;
+            advance(nowMs - advancedMs);
+            advancedMs = nowMs;
+        };
+        stream.BeforeRequest = catchUp;
+        stream.Idle = ms =>
+        {
+            Thread.Sleep(ms);
+            catchUp();
+        };
+        return stream;
+    }
 }

@@ -24,7 +24,7 @@ namespace ZTerminal.Sim
             if (device == null) throw new ArgumentNullException("device");
             Device = device;
             Bluetooth = bluetooth ?? new SimulatedAtModule();
-            // The stored ReadTimeout is only reported. Read never waits on it.
+            // A silent Read hands ReadTimeout to Idle; without Idle it never waits on it.
             ReadTimeout = 1000;
         }
         public SimulatedLorvotro Device { get; private set; }
@@ -101,6 +101,10 @@ namespace ZTerminal.Sim
             foreach (byte[] reply in Bluetooth.Feed(line, 0, line.Length)) replies.Enqueue(reply);
         }
 
+        /// <summary>Called with ReadTimeout when a read finds nothing to send back,
+        /// before the read is allowed to time out.</summary>
+        public Action<int> Idle { get; set; }
+
         public override int Read(byte[] buffer, int offset, int count)
         {
             lock (replies) return ReadInTurn(buffer, offset, count);
@@ -110,7 +114,9 @@ namespace ZTerminal.Sim
         {
             if (current == null || position >= current.Length)
             {
-                // With nothing queued, Read throws at once instead of blocking.
+                // With nothing queued, Idle waits out the timeout as a port would; without Idle,
+                // Read throws at once instead of blocking.
+                if (replies.Count == 0 && Idle != null) Idle(ReadTimeout);
                 if (replies.Count == 0) throw new TimeoutException("simulated LORVOTRO is silent");
                 current = replies.Dequeue();
                 position = 0;

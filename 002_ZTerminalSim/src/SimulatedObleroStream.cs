@@ -65,11 +65,16 @@ public sealed class SimulatedObleroStream : System.IO.Stream
         var frame = new byte[count];
         System.Array.Copy(buffer, offset, frame, 0, count);
         LastWritten = frame;
+        if (BeforeRequest != null)
+            BeforeRequest();
         var reply = handler(frame);
         // A null reply queues nothing, so the next read waits and then times out.
         if (reply != null)
             replies.Enqueue(reply);
     }
+    /// <summary>Called before each written request is handled, under the same lock, so a bench
+    /// can bring the device's time up to date first.</summary>
+    public System.Action BeforeRequest { get; set; }
     /// <summary>Called when a read finds nothing to send back,
     /// before the read is allowed to time out.</summary>
     public System.Action<int> Idle { get; set; }
