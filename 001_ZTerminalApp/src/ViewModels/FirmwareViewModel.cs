@@ -62,15 +62,16 @@ namespace ZTerminal.App.ViewModels
 			this.Steps = new ObservableCollection<StepViewModel>();
 			this.countdown = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
 			this.countdown.Tick += delegate { ShowCountdown(); };
-			// On link loss, everything read from devices is forgotten and any recovery offer is
-			// withdrawn. The mismatch log is reset so the same mismatch is logged again after
-			// reconnecting.
+			// On link loss, everything read from devices is forgotten and any recovery offer or
+			// pending confirmation is withdrawn. The mismatch log is reset so the same mismatch is
+			// logged again after reconnecting.
 			connection.LinkStateChanged += delegate (bool linked)
 			{
 				if (!linked)
 				{
 					this.known.Clear();
 					DropRecovery();
+					DropPending();
 					this.mismatchLog.Reset();
 					this.Refresh();
 				}
@@ -688,7 +689,7 @@ namespace ZTerminal.App.ViewModels
 		[RelayCommand]
 		private void UploadAnyway()
 		{
-			if (!ConfirmPending || pendingDecision == null)
+			if (!ConfirmPending || pendingDecision == null || !LineFree)
 				return;
 			// ConfirmPending is cleared first so the confirm buttons go away before the run sets
 			// IsRunning.
