@@ -432,7 +432,7 @@ public partial class TalsaraIoViewModel : TalsaraScreenViewModel
         SearchProgress = "Searching...";
         AddressSearchResult? done = null;
         bool ok = false;
-        Busy("search addresses", () =>
+        bool started = Busy("search addresses", () =>
         {
             // 1..247 is the range of Modbus unit addresses; address 0 is the broadcast address and
             // is not polled.
@@ -459,6 +459,14 @@ public partial class TalsaraIoViewModel : TalsaraScreenViewModel
                 ShowSearchResult(done!);
             }
         });
+        // A false result from Busy means the search did not run, so its state is reset here.
+        if (!started)
+        {
+            IsSearching = false;
+            searchStop = null;
+            SearchProgress = "";
+            cts.Dispose();
+        }
     }
     private void ShowSearchResult(AddressSearchResult r)
     {
