@@ -120,6 +120,10 @@ public class LorvotroTests
         LorvotroPacket packet = LorvotroPacket.Parse(m);
         Assert.Equal(("08.09.2026 12:00:00", "T-Mode", 0x04485522u), (packet.TimestampText, packet.PacketInfoText, packet.Header.DeviceId));
         Assert.Equal("VOLUME l - 12345 - INSTANTANEOUS - 0", Assert.Single(packet.ParseRecords(new OmsCompactCache()).Records).ToString());
+        // A notification cut off mid-frame is not glued to the next request's reply.
+        byte[] second = sim.PacketNotification(frame, 0, 0, 2, -73);
+        stream.PushNotification(second.Take(second.Length / 2).ToArray());
+        Assert.Empty(session.Poll(50));
 
         LorvotroDeviceList list = ReadList();
         LorvotroDeviceEntry merged = list.Merge(packet.ToDeviceEntry(), true);

@@ -44,6 +44,7 @@ public sealed class LorvotroSession
         // Anything still buffered is a stale reply from a request that gave up, or a notification
         // that arrived between exchanges - neither belongs to this one.
         link.DiscardInput();
+        reader.Reset();
         log.Tx(frame);
         stream.Write(frame, 0, frame.Length);
         stream.Flush();
@@ -88,7 +89,7 @@ public sealed class LorvotroSession
     private HciMessage ReadOne(Stream stream, int timeoutMs)
     {
         // The reader keeps partial frames and surplus bodies between calls, so a frame split
-        // across reads or exchanges is still assembled.
+        // across reads or polls is still assembled; Request starts it afresh.
         var body = reader.ReadBody(stream, timeoutMs, DefaultSilenceMs);
         if (body == null)
             return null;
