@@ -324,7 +324,7 @@ namespace ZTerminal.Modules
             /* Move the data up by descLen, then interleave headers and
              * values from index onwards. */
             Array.Copy(buf, index, buf, index + f.DescLen, dataRest);
-            buf[index - 1] = OmsHeader.FrameFull;
+            buf[index - 5] = OmsHeader.FrameFull;
             int wp = index;
             rp = index + f.DescLen;
             p = 0;
