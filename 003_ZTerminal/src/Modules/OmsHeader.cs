@@ -259,6 +259,7 @@ namespace ZTerminal.Modules
                 else
                 {
                     h.LogMessage = string.Format(CultureInfo.InvariantCulture, "Spcl. Frm. CI Field 0xA0-0xA1. ManID 0x{0:X4}.", h.ManufacturerId);
+                    headerOffset += 10;
                 }
             }
             else
