@@ -191,6 +191,17 @@ public class TalsaraIoTests
 
         TalsaraDevice old = Bench.Talsara(Bench.Sim(TalsaraVariant.DigitalIn));
         Assert.Null(old.ReadV3Settings(old.ReadSettings()));
+
+        // A threshold that two decimals can't show exactly, left as shown, is no change.
+        TalsaraDevice ai = Bench.Talsara(Bench.Sim(TalsaraVariant.AnalogIn, v3: true));
+        TalsaraSettings aiSettings = ai.ReadSettings();
+        using (TalsaraDevice.TalsaraWriteGroup g = ai.BeginWrites(aiSettings))
+            g.WriteV3Setting(TalsaraRegisters.WireThreshold, 6554);
+        TalsaraV3Settings read = ai.ReadV3Settings(aiSettings);
+        string shown = TalsaraV3Settings.ThresholdText(read.WireThreshold);
+        bool lockOn = read.WriteLockEnabled != 0;
+        Assert.Empty(read.Changes(read.BaudCode, read.FramingCode, read.BroadcastMode, read.DailyRestartHours, lockOn, TalsaraVariant.AnalogIn, 0, read.Filter, TalsaraV3Settings.ThresholdRaw(shown)));
+        Assert.Empty(read.Pending(read.BaudCode, read.FramingCode, read.BroadcastMode, read.DailyRestartHours.ToString(), lockOn, TalsaraVariant.AnalogIn, "", read.Filter, shown));
     }
 
     [Fact]

@@ -289,7 +289,7 @@ namespace ZTerminal.Talsara
                 {
                     changes.Add(new KeyValuePair<ushort, int>(TalsaraRegisters.AiFilter, filterCode));
                 }
-                if (thresholdRaw != WireThreshold)
+                if (thresholdRaw != WireThreshold && thresholdRaw != ThresholdRaw(ThresholdText(WireThreshold)))
                 {
                     changes.Add(new KeyValuePair<ushort, int>(TalsaraRegisters.WireThreshold, thresholdRaw));
                 }
@@ -337,7 +337,7 @@ namespace ZTerminal.Talsara
                 }
                 // Comparing raw values means "2" and "2.00" match the stored 6553. Text that fails
                 // to parse gives -1, which never matches, so a row appears.
-                if (ThresholdRaw(thresholdText) != WireThreshold)
+                if (ThresholdRaw(thresholdText) != ThresholdRaw(ThresholdText(WireThreshold)))
                 {
                     PendingChanges.Add(rows, "Wire-break threshold (mA)",
                         ThresholdText(WireThreshold), (thresholdText ?? "").Trim());
