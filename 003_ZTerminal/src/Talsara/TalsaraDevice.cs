@@ -54,7 +54,7 @@ namespace ZTerminal.Talsara
             // master.
             UseTalsaraGap(master);
             // Reads the address register at unit 255; its low byte is the card's unit id.
-            return master.ReadHoldingRegisters(255, 0x0080, 1)[0] & 0xFF;
+            return master.ReadHoldingRegisters(ModbusRequest.Broadcast, TalsaraRegisters.ModbusAddress, 1)[0] & 0xFF;
         }
 
         /// <summary>Answering devices across a range of unit ids, reported through progress; the token stops the run.</summary>
@@ -63,7 +63,7 @@ namespace ZTerminal.Talsara
         {
             UseTalsaraGap(master);
             // 0x0080 is the address register, the same one Discover reads.
-            return ModbusAddressSearch.Run(master, (ushort)0x0080, first, last, progress, stop);
+            return ModbusAddressSearch.Run(master, TalsaraRegisters.ModbusAddress, first, last, progress, stop);
         }
 
         // -1 when the card does not answer the register or refuses it; any
@@ -189,7 +189,7 @@ namespace ZTerminal.Talsara
             // 1..247 is the Modbus unicast address range. The write goes through WriteP1, which
             // also enforces 0..255.
             if (newAddress < 1 || newAddress > 247) throw new ArgumentOutOfRangeException("newAddress");
-            WriteP1(0x0080, newAddress);
+            WriteP1(TalsaraRegisters.ModbusAddress, newAddress);
         }
 
 
@@ -384,13 +384,13 @@ namespace ZTerminal.Talsara
                 Retrying(() => device.Master.WriteSingleRegister(device.UnitId, register, (ushort)value));
                 // Later writes in this group, and later calls on the device, address the new unit
                 // id.
-                if (register == 0x0080) device.UnitId = (byte)value;
+                if (register == TalsaraRegisters.ModbusAddress) device.UnitId = (byte)value;
             }
 
             public void WriteModbusAddress(int newAddress)
             {
                 if (newAddress < 1 || newAddress > 247) throw new ArgumentOutOfRangeException("newAddress");
-                WriteP1(0x0080, newAddress);
+                WriteP1(TalsaraRegisters.ModbusAddress, newAddress);
             }
 
             public void WriteRepowerRegister(int index, ushort value)
