@@ -43,7 +43,7 @@ namespace ZTerminal.Oblero
         {
             // It is set here too because Discover runs without a device, straight on the master.
             master.RetryFirstSilence = true;
-            return master.ReadHoldingRegisters(255, 128, 1)[0];
+            return master.ReadHoldingRegisters(ModbusRequest.ObleroBroadcast, ObleroRegisters.ModbusAddress, 1)[0];
         }
 
         /// <summary>
@@ -55,7 +55,7 @@ namespace ZTerminal.Oblero
             Action<int, int> progress, CancellationToken stop)
         {
             master.RetryFirstSilence = true;
-            return ModbusAddressSearch.Run(master, 128, first, last, progress, stop);
+            return ModbusAddressSearch.Run(master, ObleroRegisters.ModbusAddress, first, last, progress, stop);
         }
 
         /// <summary>
@@ -438,7 +438,7 @@ namespace ZTerminal.Oblero
             Master.WriteSingleRegister(UnitId, register, (ushort)value);
             // This switch happens only after the write succeeded, and the read-back below already
             // goes to the new id.
-            if (register == 128)
+            if (register == ObleroRegisters.ModbusAddress)
                 UnitId = (byte)value;
             // Read back what was stored.
             return ReadP1(0);
@@ -1032,7 +1032,7 @@ namespace ZTerminal.Oblero
                 ushort echoed = Retrying(() => device.Master.WriteSingleRegister(
                     device.UnitId, register, value));
                 // Later writes in this batch go to the new unit id.
-                if (register == 128)
+                if (register == ObleroRegisters.ModbusAddress)
                     device.UnitId = (byte)value;
                 return echoed;
             }
