@@ -167,7 +167,7 @@ namespace ZTerminal.Modbus
             {
                 ModbusAddressSearch.Run(
                     master,
-                    (ushort)128,
+                    128,
                     first,
                     last,
                     progress,
