@@ -4,7 +4,7 @@ using System.Globalization;
 namespace ZTerminal.Oblero
 {
     /// <summary>
-    /// The Values tab's auto-read (phase 6.7), described without a widget. The interval
+    /// The Values tab's auto-read, described without a widget. The interval
     /// follows the card's read period (register 129), 10 s by default.
     /// </summary>
     public sealed class ObleroAutoRefresh
