@@ -59,7 +59,7 @@ namespace ZTerminal.Oblero
         public int ModemFraming { get { return raw[6]; } }
         public int BroadcastMode { get { return raw[7]; } }
         public int Fc04WordOrder { get { return raw[8]; } }
-        /// <summary>1 = MCU writes locked (phase 5.3); everything else reads as off.</summary>
+        /// <summary>1 = MCU writes locked; everything else reads as off.</summary>
         public bool WriteLockEnabled { get { return raw[9] == 1; } }
 
         /// <summary>0xFF is the firmware's "never programmed" value.</summary>
