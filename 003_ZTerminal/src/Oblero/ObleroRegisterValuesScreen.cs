@@ -5,7 +5,7 @@ using System.Globalization;
 namespace ZTerminal.Oblero
 {
     /// <summary>
-    /// The text rules of the Register values screen (phase 6.7), with no widgets so a test
+    /// The text rules of the Register values screen, with no widgets so a test
     /// can hold the screen's own rules.
     /// </summary>
     public static class ObleroRegisterValuesScreen
@@ -92,7 +92,7 @@ namespace ZTerminal.Oblero
         }
 
         /// <summary>
-        /// Phase 6.7 pre-check: whether the Values button reads the card's OBIS table first,
+        /// Pre-check: whether the Values button reads the card's OBIS table first,
         /// testable without a device.
         /// </summary>
         public static bool ShouldReadCardTable(bool userPressed, ObleroIdentity identity,
