@@ -17,7 +17,7 @@ namespace ZTerminal.Oblero
         /// </summary>
         public const ushort DataEnd = 126;
 
-        /// <summary>P1 setting block (phase 4: current status = nonvolatile defaults).</summary>
+        /// <summary>P1 setting block (current status = nonvolatile defaults).</summary>
         public const ushort P1Start = 128;
         /// <summary>
         /// P1 spans 128..137. The write key at 138 lies just outside it.
@@ -33,7 +33,7 @@ namespace ZTerminal.Oblero
         public const ushort ModemFraming = 134;
         public const ushort BroadcastMode = 135;
         public const ushort Fc04WordOrder = 136;
-        /// <summary>H.18 (phase 5.3): 1 = FC06/FC10 answer exception 4 until unlocked.</summary>
+        /// <summary>H.18: 1 = FC06/FC10 answer exception 4 until unlocked.</summary>
         public const ushort WriteLockEnabled = 137;
 
         /// <summary>H.18: writing WriteKeyValue here opens a write window; 0 closes it.</summary>
@@ -84,7 +84,7 @@ namespace ZTerminal.Oblero
         public const ushort MeterProtocol = 159;
         public const ushort ObisTable = 214;
         /// <summary>
-        /// H.18 (phase 5.3): write-lock status. From cap 9 (HwTypeMinCaps) register 223
+        /// H.18: write-lock status. From cap 9 (HwTypeMinCaps) register 223
         /// holds the card's hardware type.
         /// </summary>
         public const ushort WrLock = 222;
