@@ -5,7 +5,7 @@ using System.Text;
 
 namespace ZTerminal.Oblero
 {
-    /// <summary>How a listed condition is judged (phase 6.8).</summary>
+    /// <summary>How a listed condition is judged.</summary>
     public enum ReportSeverity { Green, Yellow, Red }
 
     /// <summary>One finding in the report: a severity and the sentence the screens already show.</summary>
@@ -22,7 +22,7 @@ namespace ZTerminal.Oblero
     }
 
     /// <summary>
-    /// One state read's diagnostic report (phase 6.8), in readable form and as JSON, with the
+    /// One state read's diagnostic report, in readable form and as JSON, with the
     /// reading ORDER kept so the text and the JSON agree block for block. Findings carry the
     /// judgement the screens already show. No widgets and no runtime state: the tab builds it
     /// from values it already holds, which is what lets the report be saved more than once.
