@@ -33,7 +33,7 @@ public class LorvotroTests
     }
 
     [Fact]
-    public void R1_ReadTheModule()
+    public void ReadTheModule()
     {
         Assert.Equal("iM871A, device 1221451", LorvotroWmBus.ParseDeviceInfo(session.Request(LorvotroWmBus.GetDeviceInfo(), 1, 4)).ToString());
         Assert.Equal("1.22 Build Count: 173 03.02.2025 (LORVOTRO WMBUS)", LorvotroWmBus.ParseFirmwareInfo(session.Request(LorvotroWmBus.GetFirmwareInfo(), 1, 6)).ToString());
@@ -43,7 +43,7 @@ public class LorvotroTests
     }
 
     [Fact]
-    public void R2_SetTheClock()
+    public void SetTheClock()
     {
         DateTime now = new DateTime(2027, 1, 2, 3, 4, 5, DateTimeKind.Utc);
         LorvotroClockResult r = LorvotroClock.Set(session, now);
@@ -52,14 +52,14 @@ public class LorvotroTests
     }
 
     [Fact]
-    public void R3_Restart()
+    public void Restart()
     {
         Assert.Null(LorvotroWmBus.Refusal(session.Request(LorvotroWmBus.Reset(), 1, 8)));
         Assert.Equal(1, sim.Resets);
     }
 
     [Fact]
-    public void R4_RadioConfiguration()
+    public void RadioConfiguration()
     {
         LorvotroRadioConfig config = new LorvotroRadioConfig { LinkMode = LorvotroLinkMode.SMode, BlinkingAliveLed = true, LedFlashTimeMs = 200 };
         Assert.True(config.FlashTimeInRange);
@@ -71,7 +71,7 @@ public class LorvotroTests
     }
 
     [Fact]
-    public void R5_DeviceListEditedAndSavedToCsv()
+    public void DeviceListEditedAndSavedToCsv()
     {
         LorvotroDeviceList list = ReadList();
         list.Merge(new LorvotroDeviceEntry { ManufacturerId = 0x2C2D, DeviceId = 0x11223344, Version = 1, DeviceType = 7 }, false);
@@ -84,7 +84,7 @@ public class LorvotroTests
     }
 
     [Fact]
-    public void R6_AesKeysImportedByDeviceId()
+    public void AesKeysImportedByDeviceId()
     {
         LorvotroDeviceList list = ReadList();
         LorvotroKeyImport keys = LorvotroKeyImport.Parse("Device ID;Key\n00123456;00112233445566778899AABBCCDDEEFF\n99999999;00112233445566778899AABBCCDDEEFF\n");
@@ -95,7 +95,7 @@ public class LorvotroTests
     }
 
     [Fact]
-    public void R7_ListWrittenToTheModule()
+    public void ListWrittenToTheModule()
     {
         LorvotroDeviceList list = ReadList();
         list.Merge(new LorvotroDeviceEntry { ManufacturerId = 0x2C2D, DeviceId = 0x11223344, Version = 1, DeviceType = 7, AesKey = LorvotroDeviceEntry.ParseHex("00112233445566778899AABBCCDDEEFF", 16) }, false);
@@ -111,7 +111,7 @@ public class LorvotroTests
     }
 
     [Fact]
-    public void R8_ReceivedPacketDecodedIntoOmsRecords()
+    public void ReceivedPacketDecodedIntoOmsRecords()
     {
         byte[] frame = { 0x14, 0x44, 0x01, 0x06, 0x22, 0x55, 0x48, 0x04, 0x05, 0x07, 0x7A, 0x01, 0x00, 0x00, 0x00, 0x04, 0x13, 0x39, 0x30, 0x00, 0x00 };
         stream.PushNotification(sim.PacketNotification(frame, 0, 0, 2, -73));
@@ -132,7 +132,7 @@ public class LorvotroTests
     }
 
     [Fact]
-    public void R9_BluetoothSettingsAndDiscovery()
+    public void BluetoothSettingsAndDiscovery()
     {
         LorvotroBtReadResult r = new LorvotroBtSession(link, new SessionLog()).ReadAll(true);
         Assert.False(r.Stopped, r.StopReason);
@@ -143,7 +143,7 @@ public class LorvotroTests
     }
 
     [Fact]
-    public void R10_BluetoothConnect()
+    public void BluetoothConnect()
     {
         LorvotroBtSession bt = new LorvotroBtSession(link, new SessionLog()) { TimeoutMs = 200 };
         Assert.Equal(LorvotroBtConnectResult.Connected, bt.Connect("00:16:A4:11:22:33"));

@@ -10,7 +10,7 @@ public class OverviewTests
     [Theory]
     [InlineData(false, "8DI (detected)", UpdateMethodText.PowerCycle)]
     [InlineData(true, "8DI (board)", UpdateMethodText.InPlace)]
-    public void O1_OneTalsaraIoRoundFromBroadcast(bool v3, string type, string update)
+    public void OneTalsaraIoRoundFromBroadcast(bool v3, string type, string update)
     {
         SimulatedTalsara sim = Bench.Sim(TalsaraVariant.DigitalIn, v3);
         TalsaraDevice device = Bench.Talsara(sim, (byte)TalsaraDevice.Discover(Bench.Master(sim)));
@@ -22,7 +22,7 @@ public class OverviewTests
     }
 
     [Fact]
-    public void O1_TalsaraIoChosenButAViAnswers()
+    public void TalsaraIoChosenButAViAnswers()
     {
         TalsaraDevice device = Bench.Talsara(Bench.Sim(TalsaraVariant.Vi3, v3: true));
         TalsaraTypeFinding finding = TalsaraTypeFinder.Find(device.ReadV3Diagnostics(device.ReadSettings()), () => TalsaraProbe.Run(device));

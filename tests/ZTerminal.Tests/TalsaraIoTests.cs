@@ -11,7 +11,7 @@ public class TalsaraIoTests
     static int[] Ints(ushort[] words) => Array.ConvertAll(words, w => (int)w);
 
     [Fact]
-    public void I1_ReadSettingsAndCounters()
+    public void ReadSettingsAndCounters()
     {
         SimulatedTalsara sim = Bench.Sim(TalsaraVariant.DigitalOut);
         sim.AdvanceSeconds(90);
@@ -28,7 +28,7 @@ public class TalsaraIoTests
     }
 
     [Fact]
-    public void I2_AddressAndSaveOptionsWrittenOnALockedUnit()
+    public void AddressAndSaveOptionsWrittenOnALockedUnit()
     {
         SimulatedTalsara sim = Bench.Sim(TalsaraVariant.DigitalOut, v3: true);
         sim.SetWriteLock(true);
@@ -45,7 +45,7 @@ public class TalsaraIoTests
     }
 
     [Fact]
-    public void I3_FindUnitIdAndSearchWithStop()
+    public void FindUnitIdAndSearchWithStop()
     {
         SimulatedTalsara sim = Bench.Sim(TalsaraVariant.DigitalIn);
         Assert.Equal(1, TalsaraDevice.Discover(Bench.Master(sim)));
@@ -61,7 +61,7 @@ public class TalsaraIoTests
     [InlineData(TalsaraVariant.AnalogIn)]
     [InlineData(TalsaraVariant.AnalogOut)]
     [InlineData(TalsaraVariant.Vi3)]
-    public void I4_DetectType(TalsaraVariant variant)
+    public void DetectType(TalsaraVariant variant)
     {
         TalsaraProbeResult r = TalsaraProbe.Run(Bench.Talsara(Bench.Sim(variant)));
         Assert.True(r.HasSuggestion);
@@ -69,7 +69,7 @@ public class TalsaraIoTests
     }
 
     [Fact]
-    public void I5_ReadTheIoOfEachType()
+    public void ReadTheIoOfEachType()
     {
         SimulatedTalsara din = Bench.Sim(TalsaraVariant.DigitalIn);
         din.SetInput(2, true);
@@ -87,7 +87,7 @@ public class TalsaraIoTests
     }
 
     [Fact]
-    public void I6_DriveOutputs()
+    public void DriveOutputs()
     {
         SimulatedTalsara dout = Bench.Sim(TalsaraVariant.DigitalOut);
         TalsaraDevice d = Bench.Talsara(dout);
@@ -103,7 +103,7 @@ public class TalsaraIoTests
     }
 
     [Fact]
-    public void I7_WireBreakChecks()
+    public void WireBreakChecks()
     {
         SimulatedTalsara sim = Bench.Sim(TalsaraVariant.AnalogIn, v3: true);
         TalsaraDevice d = Bench.Talsara(sim);
@@ -121,7 +121,7 @@ public class TalsaraIoTests
     }
 
     [Fact]
-    public void I8_ClearPulseCounters()
+    public void ClearPulseCounters()
     {
         SimulatedTalsara sim = Bench.Sim(TalsaraVariant.DigitalIn, v3: true);
         sim.SetInput(2, true);
@@ -134,7 +134,7 @@ public class TalsaraIoTests
     }
 
     [Fact]
-    public void I9_OutputsAtPowerUpAndOnCommunicationLoss()
+    public void OutputsAtPowerUpAndOnCommunicationLoss()
     {
         SimulatedTalsara sim = Bench.Sim(TalsaraVariant.DigitalOut, v3: true);
         TalsaraDevice d = Bench.Talsara(sim);
@@ -177,7 +177,7 @@ public class TalsaraIoTests
     }
 
     [Fact]
-    public void I10_V3DeviceSettings()
+    public void V3DeviceSettings()
     {
         TalsaraDevice d = Bench.Talsara(Bench.Sim(TalsaraVariant.DigitalIn, v3: true));
         TalsaraSettings s = d.ReadSettings();
@@ -205,7 +205,7 @@ public class TalsaraIoTests
     }
 
     [Fact]
-    public void I11_V3DiagnosticsReadAndCleared()
+    public void V3DiagnosticsReadAndCleared()
     {
         TalsaraDevice d = Bench.Talsara(Bench.Sim(TalsaraVariant.DigitalOut, v3: true));
         TalsaraSettings s = d.ReadSettings();

@@ -12,7 +12,7 @@ public class TalsaraViTests
     public TalsaraViTests() { d = Bench.Talsara(sim); }
 
     [Fact]
-    public void V1_MeasurementsAndPhaseVectors()
+    public void MeasurementsAndPhaseVectors()
     {
         float[] m = d.ReadAllMeasurements();
         Assert.Equal((230.1f, 5.03f, 50f), (m[16], m[22], m[23]));
@@ -23,7 +23,7 @@ public class TalsaraViTests
     }
 
     [Fact]
-    public void V2_StatusConfigAndPgaGain()
+    public void StatusConfigAndPgaGain()
     {
         ushort[] s = d.ReadStatusConfig();
         Assert.Equal(14, s.Length);
@@ -37,7 +37,7 @@ public class TalsaraViTests
     }
 
     [Fact]
-    public void V3_HarmonicsAndThdPerPhase()
+    public void HarmonicsAndThdPerPhase()
     {
         float[] current = d.ReadHarmonics(true, 0);
         Assert.Equal((5f, 10f / 3, 4.2f), (current[0], current[1], current[31]));
@@ -49,7 +49,7 @@ public class TalsaraViTests
     }
 
     [Fact]
-    public void V4_CalibrationBlocks()
+    public void CalibrationBlocks()
     {
         Assert.Equal(new[] { 12, 14, 8, 14 },
             new[] { d.ReadCalibration(0, 12).Length, d.ReadCalibration(32, 14).Length, d.ReadCalibration(64, 8).Length, d.ReadRawRms().Length });
@@ -63,7 +63,7 @@ public class TalsaraViTests
     }
 
     [Fact]
-    public void V5_GuidedGainCalibration()
+    public void GuidedGainCalibration()
     {
         ushort[] adj = d.ReadCalibration(96, 16);
         foreach (int offset in TalsaraCalibration.GainOffsets)
@@ -73,7 +73,7 @@ public class TalsaraViTests
     }
 
     [Fact]
-    public void V6_GuidedOffsetCalibration()
+    public void GuidedOffsetCalibration()
     {
         Assert.Equal("The line is loaded (UrmsA 230.10 V): offsets are calibrated with no load - Write offsets is disabled.",
             TalsaraViGuards.OffsetLoadNote(d.ReadRawRms()));
