@@ -155,7 +155,7 @@ public sealed class SimulatedTalsara
         SetP2(2, 0);
         // P2 words 0–1 hold the exchange counter and words 2–3 the uptime. These calls set the
         // remaining words, which the device only reports.
-        SetP2(4, unchecked((uint)245885216));
+        SetP2(4, 245885216);
         SetP2(6, 388491011);
         measurement[16] = 230.1f;
         measurement[17] = 229.8f;
