@@ -337,7 +337,7 @@ public static class FirmwareStartPlan
         {
             // One extra read only. On any Modbus failure BoardHardwareType stays null, and Check
             // then says nothing about the file.
-            try { device.BoardHardwareType = (int)master.ReadHoldingRegisters(unit, 223, 1)[0]; }
+            try { device.BoardHardwareType = master.ReadHoldingRegisters(unit, 223, 1)[0]; }
             catch (ModbusNoReplyException) { }
             catch (ModbusException) { }
         }
