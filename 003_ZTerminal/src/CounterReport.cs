@@ -111,7 +111,7 @@ namespace ZTerminal
             {
                 CounterLine line = new CounterLine();
                 line.Info = info;
-                line.Number = (int)raw[info.Index];
+                line.Number = raw[info.Index];
                 line.ValueText = valueText(info.Index);
                 // ChangeText is "" when there is no comparison, so the display can bind it without
                 // a null check.
