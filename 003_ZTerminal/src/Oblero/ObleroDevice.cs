@@ -194,7 +194,7 @@ namespace ZTerminal.Oblero
             // No bus read is made when the caps lack the meter protocol.
             if (!ObleroCaps.HasMeterProtocol(caps))
                 return null;
-            return (int)Master.ReadHoldingRegisters(UnitId, 159, 1)[0];
+            return Master.ReadHoldingRegisters(UnitId, 159, 1)[0];
         }
 
         public ObleroRowMask ReadRowMask(int meter)
