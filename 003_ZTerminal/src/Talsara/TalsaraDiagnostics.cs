@@ -78,7 +78,7 @@ namespace ZTerminal.Talsara
         /// <summary>Capability bit 0x08.</summary>
         public bool HasAbStaging { get { return (raw[10] & 0x08) != 0; } }
         // The high byte of the map word is the version.
-        public int MapVersion { get { return (int)raw[12] >> 8; } }
+        public int MapVersion { get { return raw[12] >> 8; } }
         public int HardwareType { get { return raw[13]; } }
         /// <summary>
         /// A high byte of 0xFF means no write protection. The low byte still counts refusals.
