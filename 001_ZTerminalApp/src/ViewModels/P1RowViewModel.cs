@@ -143,7 +143,8 @@ public partial class P1RowViewModel : ObservableObject
             // equal, but device "abc" and client "2" differ.
             if (!int.TryParse(Ours, out int ours))
                 return Ours.Trim().Length > 0 && Ours != DeviceValue;
-            return !(int.TryParse(DeviceValue, out int device)
+            // Only the device value's first word is its number, so "0 (0xFF)" reads as 0.
+            return !(int.TryParse(DeviceValue.Split(' ')[0], out int device)
                      && device == ours);
         }
     }
