@@ -312,7 +312,7 @@ public partial class ShellViewModel : ObservableObject
         // Without a terminal session only the LORVOTRO reader needs setting.
         if (session is null)
             return;
-        if (SelectedNav?.Id == "terminal" && !Connection.IsLineListening && !Connection.IsLineBusy)
+        if (SelectedNav?.Id == "terminal" && !Connection.IsUploading && !Connection.IsLineBusy)
             session.Resume();
         else
             session.Pause();
