@@ -120,6 +120,10 @@ public class LorvotroTests
         LorvotroPacket packet = LorvotroPacket.Parse(m);
         Assert.Equal(("08.09.2026 12:00:00", "T-Mode", 0x04485522u), (packet.TimestampText, packet.PacketInfoText, packet.Header.DeviceId));
         Assert.Equal("VOLUME l - 12345 - INSTANTANEOUS - 0", Assert.Single(packet.ParseRecords(new OmsCompactCache()).Records).ToString());
+        // An 8C frame whose 7A header follows an AFL keeps its first record.
+        byte[] afl = { 0x30, 0x44, 0x2D, 0x2C, 0x78, 0x56, 0x34, 0x12, 0x01, 0x07, 0x8C, 0x20, 0x33, 0x90, 0x0F, 0x00, 0x2C, 0x25, 0x01, 0x02, 0x03, 0x04, 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08,
+            0x7A, 0x33, 0x00, 0x00, 0x00, 0x04, 0x13, 0x10, 0x00, 0x00, 0x00, 0x02, 0x5B, 0x15, 0x00, 0x02, 0x5B, 0x15, 0x00 };
+        Assert.Equal("VOLUME l - 16 - INSTANTANEOUS - 0", OmsRecords.Parse(afl, 1, new OmsCompactCache()).Records[0].ToString());
         // A notification cut off mid-frame is not glued to the next request's reply.
         byte[] second = sim.PacketNotification(frame, 0, 0, 2, -73);
         stream.PushNotification(second.Take(second.Length / 2).ToArray());

@@ -110,7 +110,7 @@ public static class OmsRecords
 			else if (totalLen > idx + 25)
 			{
 				if (b[idx + DtOperTimeS] == 0x7A)
-				{ h.HeaderType = 0x7A; h.Sig1 = b[idx + 23]; h.Sig2 = b[idx + DtAvrDurS]; idx += 25; }
+				{ h.HeaderType = 0x7A; h.Sig1 = b[idx + 23]; h.Sig2 = b[idx + DtAvrDurS]; idx += 24; }
 			}
 			else idx += 7;
 		}
