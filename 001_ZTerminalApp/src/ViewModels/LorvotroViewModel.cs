@@ -1001,13 +1001,17 @@ namespace ZTerminal.App.ViewModels
                 return;
             }
             LorvotroBtConnectResult outcome = LorvotroBtConnectResult.Unknown;
+            var completed = false;
             Busy("Connect over Bluetooth", () =>
             {
                 var link = connection.Link ?? throw new InvalidOperationException("Not connected");
                 var bt = new LorvotroBtSession(link, log);
                 outcome = bt.Connect(address);
+                completed = true;
             }, () =>
             {
+                if (!completed)
+                    return;
                 // Unknown is the starting value and is shown when the outcome was not one of the
                 // three known results.
                 BtConnectState = outcome switch
