@@ -109,7 +109,7 @@ public sealed partial class PowerUpRowViewModel : ObservableObject
         }
     }
 
-    /// <summary>Raw value to write back — -1 when the wanted text is not a number yet (keep editing).</summary>
+    /// <summary>Raw value to write back — -1 when there is nothing to send, -2 when the wanted text is not a number yet (keep editing).</summary>
     public int WantedRaw() => TalsaraIoScreen.PowerUpWantedRaw(Variant, Read, ChoiceIndex, Wanted);
 
     /// <summary>True when the wanted value differs from what is on the board now.</summary>
@@ -118,9 +118,9 @@ public sealed partial class PowerUpRowViewModel : ObservableObject
         get
         {
             int raw = WantedRaw();
-            // A -1 from WantedRaw means the text is not a number yet, so the row never counts as
-            // changed.
-            return raw != -1 && raw != Read;
+            // A -1 (nothing to send) or -2 (the text is not a number yet) from WantedRaw never
+            // counts as changed.
+            return raw >= 0 && raw != Read;
         }
     }
 
